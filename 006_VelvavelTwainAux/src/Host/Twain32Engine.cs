@@ -101,7 +101,7 @@ namespace Velvavel.Twain.Aux.Host {
                 Bitness = IntPtr.Size == 8 ? "x64" : "x86",
                 UserSid = sid,
                 DsmPath = _twain.DsmPath,
-                Features = (AuxFeatures)511,
+                Features = (HostFeatures)511,
                 TiffCompressions = _compressionService.GetSupported().ToArray()
             };
         }
@@ -262,7 +262,7 @@ namespace Velvavel.Twain.Aux.Host {
             // For Native, XferMech is not set, so the source keeps its current mechanism.
             // NativePipe also maps to the native mechanism.
             if(request.Mode != TransferMode.Native) {
-                _twain.SetCap(TwCap.XferMech, ToTwSx(request.Mode));
+                _twain.SetCap(TwCap.IXferMech, ToTwSx(request.Mode));
             }
 
             // The client gets the error callback and still receives the exception. The finally
@@ -467,7 +467,7 @@ namespace Velvavel.Twain.Aux.Host {
                 case TransferMode.MemoryTiff:
                 case TransferMode.MemXferTiffMultipage:
                     return TwSX.Memory;
-                case TransferMode.MemFile: return TwSX.MemFile;
+                case TransferMode.MemoryFile: return TwSX.MemFile;
                 case TransferMode.File: return TwSX.File;
                 default: return TwSX.Native;
             }

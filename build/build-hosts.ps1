@@ -1,0 +1,6 @@
+# Builds the Aux scanner host into artifacts/hosts/x86 and artifacts/hosts/x64 (the host project's
+# build copies its output to both folders).
+param([string]$Configuration = "Debug")
+$ErrorActionPreference = "Stop"
+dotnet build (Join-Path $PSScriptRoot "../006_VelvavelTwainAux/host/Velvavel.Twain.Aux.Host.csproj") -c $Configuration
+if ($LASTEXITCODE -ne 0) { exit $LASTEXITCODE }
