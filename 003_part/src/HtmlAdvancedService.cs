@@ -144,8 +144,6 @@ public sealed class HtmlAdvancedService : IAsyncDisposable {
     public async ValueTask DisposeAsync() => await _pool.DisposeAsync();
 }
 
-public sealed record ScanEvent(string Type, object Data);
-
 public sealed class UploadInfo(string id, string name, string path) {
     public ConcurrentBag<int> Chunks { get; } = [];
     public string Id { get; } = id;

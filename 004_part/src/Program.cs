@@ -19,7 +19,7 @@ public class Program
         {
             HostPath = TwainHostLocator.FindHostsDirectory(),
             HostExecutableName = "Velvavel.Twain.Aux.Host.exe",
-            LaunchMode = HostLaunchMode.Process,
+            LaunchMode = HostLaunchMode.CurrentUser,
             NativeFormat = Velvavel.Twain.Aux.Contracts.NativeImageFormat.Bmp
         });
         builder.Services.AddSingleton<AuxScanService>();

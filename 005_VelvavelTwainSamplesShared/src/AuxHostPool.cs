@@ -41,7 +41,7 @@ public sealed class AuxHostPool : IAsyncDisposable {
                     var client = await TwainAuxClient.ConnectAsync(new() {
                         HostPath = TwainHostLocator.GetHostPath(architecture),
                         HostExecutableName = "Velvavel.Twain.Aux.Host.exe",
-                        LaunchMode = HostLaunchMode.OutOfProc,
+                        LaunchMode = HostLaunchMode.CurrentUser,
                         NativeFormat = NativeImageFormat.TiffPackBits,
                         TransferDirectory = Path.Combine(Path.GetTempPath(), "Velvavel.Twain.Samples", "Aux", architecture)
                     }, cancellationToken);

@@ -28,7 +28,7 @@ public sealed class AuxScanService : IAsyncDisposable {
         this._options = options ?? new TwainAuxClientOptions {
             HostPath = TwainHostLocator.FindHostsDirectory(),
             HostExecutableName = "Velvavel.Twain.Aux.Host.exe",
-            LaunchMode = HostLaunchMode.OutOfProc,
+            LaunchMode = HostLaunchMode.CurrentUser,
             NativeFormat = NativeImageFormat.TiffPackBits
         };
     }

@@ -166,7 +166,7 @@ namespace Velvavel.Twain.Aux.Contracts {
     }
 
     public sealed class TransferOptions {
-        public NativeImageFormat? NativeFormat { get; set; }
+        public NativeImageFormat NativeFormat { get; set; }
         public string TransferDirectory { get; set; }
         public string ClientUserSid { get; set; }
         public string TiffCompression { get; set; }

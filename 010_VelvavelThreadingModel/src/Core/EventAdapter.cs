@@ -11,7 +11,7 @@ namespace Velvavel.ThreadingModel.Core
     /// <summary>
     /// Stands between a proxied event and its subscribers: the target subscribes ProxyHandler, a
     /// delegate of the event's own type, and each raise reaches every subscriber on the context it
-    /// subscribed from, or inline where that was null.
+    /// subscribed from, or inline where that was null or is the current one.
     /// </summary>
     internal sealed class EventAdapter
     {
@@ -92,7 +92,9 @@ namespace Velvavel.ThreadingModel.Core
             foreach (KeyValuePair<Delegate, SynchronizationContext> entry in handlers)
             {
                 Delegate handler = entry.Key;
-                if (entry.Value == null)
+                // Already on the subscriber's context (the dispatcher's own thread, for example), the
+                // handler runs inline, so it has run before the raising call returns.
+                if (entry.Value == null || entry.Value == SynchronizationContext.Current)
                 {
                     Invoke(handler, args);
                 }
