@@ -61,16 +61,22 @@ namespace Velvavel.Twain.Samples.Shared {
 			var tiffCodec=ImageCodecInfo.GetImageEncoders().First(info=>info.FormatID==ImageFormat.Tiff.Guid);
 			using var parameters=new EncoderParameters(1);
 
-			parameters.Param[0]=new EncoderParameter(Encoder.SaveFlag, (long)EncoderValue.MultiFrame);
-			images[0].Save(path, tiffCodec, parameters);
+			try {
+				parameters.Param[0]=new EncoderParameter(Encoder.SaveFlag, (long)EncoderValue.MultiFrame);
+				images[0].Save(path, tiffCodec, parameters);
 
-			for(int pageIndex=1; pageIndex<images.Count; pageIndex++) {
-				parameters.Param[0]=new EncoderParameter(Encoder.SaveFlag, (long)EncoderValue.FrameDimensionPage);
-				images[0].SaveAdd(images[pageIndex], parameters);
+				for(int pageIndex=1; pageIndex<images.Count; pageIndex++) {
+					parameters.Param[0]=new EncoderParameter(Encoder.SaveFlag, (long)EncoderValue.FrameDimensionPage);
+					images[0].SaveAdd(images[pageIndex], parameters);
+				}
+
+				parameters.Param[0]=new EncoderParameter(Encoder.SaveFlag, (long)EncoderValue.Flush);
+				images[0].SaveAdd(parameters);
+			} catch(NotImplementedException) {
+				// libgdiplus (Mono, and System.Drawing on Linux) cannot write frames: the pages are
+				// written as one baseline TIFF instead.
+				File.WriteAllBytes(path, Velvavel.Twain.Aux.Transfers.TiffWriter.Write(images.Select(Velvavel.Twain.Aux.Transfers.RasterBuffer.FromImage).ToList(), Velvavel.Tiff.Core.TiffCompression.None, new Velvavel.Twain.Aux.Transfers.TiffCompressionService()));
 			}
-
-			parameters.Param[0]=new EncoderParameter(Encoder.SaveFlag, (long)EncoderValue.Flush);
-			images[0].SaveAdd(parameters);
 		}
 
 		/// <summary>

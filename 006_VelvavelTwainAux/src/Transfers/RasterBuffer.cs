@@ -93,6 +93,24 @@ namespace Velvavel.Twain.Aux.Transfers {
             return raster;
         }
 
+        /// <summary>Any System.Drawing image as 24-bit RGB.</summary>
+        public static RasterBuffer FromImage(Image image) {
+            var raster=new RasterBuffer { Width=image.Width, Height=image.Height, BitsPerPixel=24, PixelType=2, Stride=image.Width*3, XResolution=image.HorizontalResolution, YResolution=image.VerticalResolution };
+            raster.Pixels=new byte[raster.Stride*raster.Height];
+            using(var rgb=new Bitmap(image.Width, image.Height, PixelFormat.Format24bppRgb)) {
+                using(Graphics graphics=Graphics.FromImage(rgb)) {
+                    graphics.DrawImage(image, new Rectangle(0, 0, image.Width, image.Height));
+                }
+                BitmapData data=rgb.LockBits(new Rectangle(0, 0, rgb.Width, rgb.Height), ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
+                for(int y=0; y<raster.Height; y++) {
+                    Marshal.Copy(data.Scan0+y*data.Stride, raster.Pixels, y*raster.Stride, raster.Stride);
+                }
+                rgb.UnlockBits(data);
+            }
+            SwapRedBlue(raster.Pixels);
+            return raster;
+        }
+
         public Bitmap ToBitmap() {
             PixelFormat format=BitsPerPixel==24 ? PixelFormat.Format24bppRgb : BitsPerPixel==1 ? PixelFormat.Format1bppIndexed : PixelFormat.Format8bppIndexed;
             var bitmap=new Bitmap(Width, Height, format);
