@@ -147,6 +147,7 @@ public sealed class AuxHostPoolEntry(string architecture, TwainAuxClient client)
             // scans at its current setting.
             await TrySetResolutionAsync("XResolution", options.Dpi, cancellationToken);
             await TrySetResolutionAsync("YResolution", options.Dpi, cancellationToken);
+            await TrySetPixelTypeAsync(options.PixelType, cancellationToken);
             await this.Client.AcquireAsync(new() {
                 Mode = Enum.TryParse(options.TransferMode, true, out TransferMode mode) ? mode : TransferMode.Memory,
                 ShowUI = options.ShowUI,
@@ -199,6 +200,19 @@ public sealed class AuxHostPoolEntry(string architecture, TwainAuxClient client)
                 Name = name,
                 Operation = CapabilityOperation.Set,
                 Value = new() { Kind = CapabilityValueKind.Integer, IntValue = (long)Math.Round(dpi) }
+            }, cancellationToken);
+        } catch { }
+    }
+
+    /// <summary>
+    /// Like the resolution, a pixel type the device rejects leaves it at its current setting.
+    /// </summary>
+    private async Task TrySetPixelTypeAsync(string pixelType, CancellationToken cancellationToken) {
+        try {
+            await this.Client.Host.SetCapabilityAsync(new() {
+                Name = "IPixelType",
+                Operation = CapabilityOperation.Set,
+                Value = new() { Kind = CapabilityValueKind.Enumeration, StringValue = pixelType }
             }, cancellationToken);
         } catch { }
     }

@@ -203,6 +203,10 @@ public sealed class AuxScanService : IAsyncDisposable {
             Kind = CapabilityValueKind.Integer,
             IntValue = (long)Math.Round(options.Dpi)
         }, cancellationToken);
+        await this.SetCapabilityAsync("IPixelType", new CapabilityValue {
+            Kind = CapabilityValueKind.Enumeration,
+            StringValue = options.PixelType
+        }, cancellationToken);
     }
 
     private Task SetCapabilityAsync(string name, CapabilityValue value, CancellationToken cancellationToken) =>

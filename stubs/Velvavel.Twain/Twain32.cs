@@ -65,6 +65,9 @@ namespace Velvavel.Twain
         public ICapability<float> YResolution { get; }
         public ICapability<TwPixelType> PixelType { get; }
         public ICapability<TwSX> XferMech { get; }
+        /// <summary>The same capabilities under TWAIN's names, which clients send and the Aux host looks up by name.</summary>
+        public ICapability<TwPixelType> IPixelType => PixelType;
+        public ICapability<TwSX> IXferMech => XferMech;
         public ICapability<TwFF> ImageFileFormat { get; }
 
         private sealed class Capability<T> : ICapability2<T>

@@ -46,10 +46,14 @@ public class InprocTests
         for (int i = 0; i < 50 && !log.Contains("Inproc queue error: InprocScanRequest"); i++) await Task.Delay(50);
         Assert.True(log.Contains("Inproc queue error: InprocScanRequest"));
 
+        // The cancelled request waits behind the first one, so only its wait can have ended.
         var cancelled = new CancellationTokenSource();
         cancelled.Cancel();
+        var first = queue.PostAsync(new ScanOptions { SourceIndex = 1, ShowUI = false, TransferMode = "File", FileFormat = "Png" });
         await Assert.ThrowsAsync<OperationCanceledException>(() => queue.PostAsync(new ScanOptions { SourceIndex = 1, ShowUI = false }, cancelled.Token));
-        using var after = await queue.PostAsync(new ScanOptions { SourceIndex = 1, ShowUI = false, TransferMode = "File", FileFormat = "Png" });
+        using var after = await first;
         Assert.Single(after.Pages);
+        for (int i = 0; i < 50 && log.Lines.FindAll(line => line.Contains("opening source")).Count < 4; i++) await Task.Delay(50);
+        Assert.Equal(4, log.Lines.FindAll(line => line.Contains("opening source")).Count);
     }
 }

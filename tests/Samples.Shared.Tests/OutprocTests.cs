@@ -21,11 +21,12 @@ public class OutprocTests
         var items = await pool.GetSourcesAsync();
         Assert.Equal(new[] { "Alpha Scanner [x86]", "Beta Scanner [x86]", "Alpha Scanner [x64]", "Beta Scanner [x64]" }, items.Select(item => item.DisplayName));
         var beta64 = items[3];
-        var result = await pool.AcquireAsync(beta64, new ScanOptions { SourceIndex = beta64.Source.Index, ShowUI = false, TransferMode = "Memory" });
+        var result = await pool.AcquireAsync(beta64, new ScanOptions { SourceIndex = beta64.Source.Index, ShowUI = false, TransferMode = "Memory", PixelType = "Gray" });
         Assert.Null(result.Error);
         Assert.Same(result, beta64.Host.Client.LastTransfer);
         Assert.Null(items[1].Host.Client.LastTransfer);
         Assert.Equal(VirtualSources.Width, result.Image.Width);
+        Assert.Equal(System.Drawing.Color.FromArgb(255, 76, 76, 76), new System.Drawing.Bitmap(result.Image).GetPixel(5, 5));
 
         string summary = await pool.GetCapabilitiesSummaryAsync(beta64);
         Assert.Contains("XResolution: Range", summary);
@@ -42,8 +43,11 @@ public class OutprocTests
         var pixel = await service.GetCapabilityAsync("IPixelType");
         Assert.Equal("RGB", pixel.StringValue);
 
-        var result = await service.AcquireAsync(new ScanOptions { SourceIndex = 0, Dpi = 300, ShowUI = false, TransferMode = "Native" });
+        var result = await service.AcquireAsync(new ScanOptions { SourceIndex = 0, Dpi = 300, ShowUI = false, TransferMode = "Native", PixelType = "BW" });
         Assert.Equal(TransferMode.Native, result.Mode);
         Assert.InRange(result.Image.HorizontalResolution, 299, 301);
+        var page = new System.Drawing.Bitmap(result.Image);
+        Assert.Equal(System.Drawing.Color.Black.ToArgb(), page.GetPixel(5, 5).ToArgb());
+        Assert.Equal(System.Drawing.Color.White.ToArgb(), page.GetPixel(30, 25).ToArgb());
     }
 }
