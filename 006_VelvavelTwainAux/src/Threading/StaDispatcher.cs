@@ -45,6 +45,9 @@ namespace Velvavel.Twain.Aux.Threading {
                 };
                 // Apartment state can only be set before the thread starts.
                 _thread.SetApartmentState(ApartmentState.STA);
+                // Running from here on, so work posted before the thread reaches Run waits in the
+                // queue instead of being refused.
+                _running=true;
                 _thread.Start();
             }
         }
@@ -100,8 +103,7 @@ namespace Velvavel.Twain.Aux.Threading {
                 throw new ArgumentNullException(nameof(action));
             }
 
-            // False until Run has begun on the new thread, and again after disposal. Both cases
-            // throw here.
+            // False until Start, and again after disposal. Both cases throw here.
             if(!_running) {
                 throw new InvalidOperationException("The STA dispatcher is not running.");
             }
@@ -159,7 +161,6 @@ namespace Velvavel.Twain.Aux.Threading {
         }
 
         private void Run() {
-            _running=true;
             while(_running) {
                 Application.DoEvents();
                 Func<Task> item;
