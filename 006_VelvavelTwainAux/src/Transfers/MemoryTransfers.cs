@@ -16,36 +16,46 @@ namespace Velvavel.Twain.Aux.Transfers {
     public sealed class MemoryTransferAssembler {
         private readonly ImageInfoDto _info;
         private readonly bool _isMemFile;
-        private readonly long _maxBytes;
         private readonly ColorPaletteDto _palette;
-        private readonly List<MemChunkDto> _chunks=new List<MemChunkDto>();
-        private long _bytes;
+        private readonly ChunkList _chunks;
 
         public MemoryTransferAssembler(ImageInfoDto info, bool isMemFile, long maxBytes, ColorPaletteDto palette) {
             _info=info;
             _isMemFile=isMemFile;
-            _maxBytes=maxBytes;
             _palette=palette;
+            _chunks=new ChunkList(maxBytes);
         }
 
         /// <summary>False once the chunks would pass the byte limit; the chunk is then dropped.</summary>
+        public bool Add(MemChunkDto chunk) => _chunks.Add(chunk);
+
+        public TransferResult Build() {
+            if(_isMemFile) {
+                byte[] data=_chunks.Items.SelectMany(chunk => chunk.Data??Array.Empty<byte>()).ToArray();
+                return new TransferResult { Data=data, Image=ImageDataMaterializer.TryCreateImage(data), ImageInfo=_info, IsMemFile=true };
+            }
+            RasterBuffer raster=RasterBuffer.FromChunks(_info, _palette, _chunks.Items);
+            return new TransferResult { Data=raster.Pixels, Image=raster.ToBitmap(), ImageInfo=_info };
+        }
+    }
+
+    /// <summary>The strips of one image, refused past a byte limit.</summary>
+    internal sealed class ChunkList {
+        private readonly long _maxBytes;
+        private long _bytes;
+
+        public ChunkList(long maxBytes) => _maxBytes=maxBytes;
+
+        public List<MemChunkDto> Items { get; }=new List<MemChunkDto>();
+
         public bool Add(MemChunkDto chunk) {
             long length=chunk.Data?.Length??0;
             if(_bytes+length>_maxBytes) {
                 return false;
             }
             _bytes+=length;
-            _chunks.Add(chunk);
+            Items.Add(chunk);
             return true;
-        }
-
-        public TransferResult Build() {
-            if(_isMemFile) {
-                byte[] data=_chunks.SelectMany(chunk => chunk.Data??Array.Empty<byte>()).ToArray();
-                return new TransferResult { Data=data, Image=ImageDataMaterializer.TryCreateImage(data), ImageInfo=_info, IsMemFile=true };
-            }
-            RasterBuffer raster=RasterBuffer.FromChunks(_info, _palette, _chunks);
-            return new TransferResult { Data=raster.Pixels, Image=raster.ToBitmap(), ImageInfo=_info };
         }
     }
 
@@ -70,8 +80,7 @@ namespace Velvavel.Twain.Aux.Transfers {
         private readonly long _maxBytes;
         private readonly TiffCompression _compression;
         private readonly ITiffCompressionService _service;
-        private readonly List<MemChunkDto> _chunks=new List<MemChunkDto>();
-        private long _bytes;
+        private readonly ChunkList _chunks;
 
         public MemoryTiffAccumulator(ImageInfoDto info, ColorPaletteDto palette, long maxBytes, TiffCompression compression, ITiffCompressionService service) {
             _info=info??throw new ArgumentNullException(nameof(info));
@@ -79,21 +88,14 @@ namespace Velvavel.Twain.Aux.Transfers {
             _maxBytes=maxBytes;
             _compression=compression;
             _service=service??throw new ArgumentNullException(nameof(service));
+            _chunks=new ChunkList(maxBytes);
         }
 
-        public bool Add(MemChunkDto chunk) {
-            long length=chunk.Data?.Length??0;
-            if(_bytes+length>_maxBytes) {
-                return false;
-            }
-            _bytes+=length;
-            _chunks.Add(chunk);
-            return true;
-        }
+        public bool Add(MemChunkDto chunk) => _chunks.Add(chunk);
 
         public byte[] BuildTiff(out string error) {
             try {
-                byte[] tiff=TiffWriter.Write(new[] { RasterBuffer.FromChunks(_info, _palette, _chunks) }, _compression, _service);
+                byte[] tiff=TiffWriter.Write(new[] { RasterBuffer.FromChunks(_info, _palette, _chunks.Items) }, _compression, _service);
                 error=tiff.Length>_maxBytes ? "MemXfer TIFF exceeds the configured size limit." : null;
                 return error==null ? tiff : null;
             } catch(Exception ex) {

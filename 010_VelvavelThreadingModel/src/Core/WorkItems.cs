@@ -10,6 +10,27 @@ namespace Velvavel.ThreadingModel.Core
         public abstract void Execute();
 
         public abstract void Abort(Exception error);
+
+        /// <summary>With a completion source the outcome goes there; without one a failure goes to report.</summary>
+        protected static void Run(Action body, TaskCompletionSource<object> completion, Action<Exception> report)
+        {
+            try
+            {
+                body();
+                completion?.TrySetResult(null);
+            }
+            catch (Exception exception)
+            {
+                if (completion != null)
+                {
+                    completion.TrySetException(exception);
+                }
+                else
+                {
+                    report(exception);
+                }
+            }
+        }
     }
 
     /// <summary>With a completion source the outcome goes there; without one a failure goes to report.</summary>
@@ -28,22 +49,7 @@ namespace Velvavel.ThreadingModel.Core
 
         public override void Execute()
         {
-            try
-            {
-                _action();
-                _completion?.TrySetResult(null);
-            }
-            catch (Exception exception)
-            {
-                if (_completion != null)
-                {
-                    _completion.TrySetException(exception);
-                }
-                else
-                {
-                    _report(exception);
-                }
-            }
+            Run(_action, _completion, _report);
         }
 
         public override void Abort(Exception error)
@@ -121,22 +127,7 @@ namespace Velvavel.ThreadingModel.Core
                 return;
             }
 
-            try
-            {
-                _messages.Dispatch(_message, _cancellationToken);
-                _completion?.TrySetResult(null);
-            }
-            catch (Exception exception)
-            {
-                if (_completion != null)
-                {
-                    _completion.TrySetException(exception);
-                }
-                else
-                {
-                    _report(exception);
-                }
-            }
+            Run(() => _messages.Dispatch(_message, _cancellationToken), _completion, _report);
         }
 
         public override void Abort(Exception error)
