@@ -101,9 +101,15 @@ public class HostCallTests
         Assert.Equal(before, HostProcesses());
     }
 
+    /// <summary>Hosts that this test process started (their parent is this process).</summary>
     private static int HostProcesses() => Directory.GetDirectories("/proc").Count(dir =>
     {
-        try { return File.ReadAllText(Path.Combine(dir, "cmdline")).Contains("Velvavel.Twain.Aux.Host.exe"); }
+        try
+        {
+            string stat = File.ReadAllText(Path.Combine(dir, "stat"));
+            int parent = int.Parse(stat.Substring(stat.LastIndexOf(')') + 2).Split(' ')[1]);
+            return parent == Environment.ProcessId && File.ReadAllText(Path.Combine(dir, "cmdline")).Contains("Velvavel.Twain.Aux.Host.exe");
+        }
         catch { return false; }
     });
 
