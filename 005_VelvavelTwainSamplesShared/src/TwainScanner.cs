@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -43,18 +42,14 @@ namespace Velvavel.Twain.Samples.Shared {
 		private bool _dsmOpen;
 		private ScanPageInfo _info=new();
 		private MemoryTransferAssembler? _memory;
-		private int _chunk;
 
 		public TwainScanner(IWin32Window parent) {
 			_twain=new Twain32 { Parent=parent, AppProductName="Velvavel.Twain.Samples" };
 			_twain.XferDone+=OnXferDone;
 			_twain.EndXfer+=(_, e) => Raise(e.Image is null ? null : ImageSaver.Clone(e.Image));
-			_twain.SetupMemXferEvent+=(_, e) => {
+			_twain.SetupMemXferEvent+=(_, e) =>
 				_memory=new MemoryTransferAssembler(ToDto(e.ImageInfo), _twain.Capabilities.XferMech.GetCurrent()==TwSX.MemFile, long.MaxValue, PaletteOf(e.ImageInfo));
-				_chunk=0;
-			};
 			_twain.MemXferEvent+=(_, e) => _memory?.Add(new MemChunkDto {
-				ChunkIndex=_chunk++,
 				YOffset=e.ImageMemXfer.YOffset,
 				Columns=e.ImageMemXfer.Columns,
 				Rows=e.ImageMemXfer.Rows,

@@ -12,24 +12,25 @@ namespace Velvavel.Twain.Aux.Transfers {
 
         private sealed class NativeImageHandler : IImageHandler {
             private readonly NativeImageFormat _format;
+            private readonly TiffCompressionService _compression=new TiffCompressionService();
 
             public NativeImageHandler(NativeImageFormat format) => _format=format;
 
+            /// <summary>Bmp copies the DIB behind a file header; the TIFF formats decode its pixels first.</summary>
             public Stream PtrToStream(IntPtr dib, IStreamProvider provider) {
                 Stream output=provider?.GetStream()??new MemoryStream();
-                RasterBuffer raster=RasterBuffer.FromDib(dib, out int dibLength);
                 byte[] bytes;
                 if(_format==NativeImageFormat.Bmp) {
-                    int colors=(raster.Palette?.Length??0);
+                    int dibLength=RasterBuffer.DibLength(dib, out int pixelsOffset);
                     bytes=new byte[14+dibLength];
                     bytes[0]=(byte)'B';
                     bytes[1]=(byte)'M';
                     BitConverter.GetBytes(bytes.Length).CopyTo(bytes, 2);
-                    BitConverter.GetBytes(14+Marshal.ReadInt32(dib, 0)+colors*4).CopyTo(bytes, 10);
+                    BitConverter.GetBytes(14+pixelsOffset).CopyTo(bytes, 10);
                     Marshal.Copy(dib, bytes, 14, dibLength);
                 } else {
                     TiffCompression compression=_format==NativeImageFormat.TiffPackBits ? TiffCompression.PackBits : TiffCompression.None;
-                    bytes=TiffWriter.Write(new[] { raster }, compression, new TiffCompressionService());
+                    bytes=TiffWriter.Write(new[] { RasterBuffer.FromDib(dib) }, compression, _compression);
                 }
                 output.Write(bytes, 0, bytes.Length);
                 if(output.CanSeek) {

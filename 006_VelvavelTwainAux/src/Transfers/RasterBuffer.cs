@@ -49,20 +49,28 @@ namespace Velvavel.Twain.Aux.Transfers {
             return raster;
         }
 
-        /// <summary>Reads a packed DIB (header, colour table, padded rows, bottom-up unless the height is negative).</summary>
-        public static RasterBuffer FromDib(IntPtr dib, out int dibLength) {
-            int headerSize=Marshal.ReadInt32(dib, 0);
+        /// <summary>The byte length of a packed DIB and the offset of its pixels (header plus colour table).</summary>
+        public static int DibLength(IntPtr dib, out int pixelsOffset) {
             int width=Marshal.ReadInt32(dib, 4);
-            int height=Marshal.ReadInt32(dib, 8);
             int bits=Marshal.ReadInt16(dib, 14);
             int colors=Marshal.ReadInt32(dib, 32);
             if(colors==0&&bits<=8) {
                 colors=1<<bits;
             }
+            pixelsOffset=Marshal.ReadInt32(dib, 0)+colors*4;
+            return pixelsOffset+(width*bits+31)/32*4*Math.Abs(Marshal.ReadInt32(dib, 8));
+        }
+
+        /// <summary>Reads a packed DIB (header, colour table, padded rows, bottom-up unless the height is negative).</summary>
+        public static RasterBuffer FromDib(IntPtr dib) {
+            int headerSize=Marshal.ReadInt32(dib, 0);
+            int width=Marshal.ReadInt32(dib, 4);
+            int height=Marshal.ReadInt32(dib, 8);
+            int bits=Marshal.ReadInt16(dib, 14);
+            DibLength(dib, out int pixelsOffset);
+            int colors=(pixelsOffset-headerSize)/4;
             int rows=Math.Abs(height);
             int padded=(width*bits+31)/32*4;
-            int pixelsOffset=headerSize+colors*4;
-            dibLength=pixelsOffset+padded*rows;
             var raster=new RasterBuffer {
                 Width=width,
                 Height=rows,
