@@ -40,7 +40,11 @@ namespace Velvavel.Twain.Samples.Shared {
 			if(!string.IsNullOrWhiteSpace(directory)) {
 				Directory.CreateDirectory(directory);
 			}
-			image.Save(path, GetFormat(path));
+			try {
+				image.Save(path, GetFormat(path));
+			} catch(NotImplementedException) when(GetFormat(path).Equals(ImageFormat.Tiff)) {
+				WriteTiff(new[] { image }, path);
+			}
 		}
 
 		/// <summary>
@@ -73,10 +77,16 @@ namespace Velvavel.Twain.Samples.Shared {
 				parameters.Param[0]=new EncoderParameter(Encoder.SaveFlag, (long)EncoderValue.Flush);
 				images[0].SaveAdd(parameters);
 			} catch(NotImplementedException) {
-				// libgdiplus (Mono, and System.Drawing on Linux) cannot write frames: the pages are
-				// written as one baseline TIFF instead.
-				File.WriteAllBytes(path, Velvavel.Twain.Aux.Transfers.TiffWriter.Write(images.Select(Velvavel.Twain.Aux.Transfers.RasterBuffer.FromImage).ToList(), Velvavel.Tiff.Core.TiffCompression.None, new Velvavel.Twain.Aux.Transfers.TiffCompressionService()));
+				WriteTiff(images, path);
 			}
+		}
+
+		/// <summary>
+		/// libgdiplus (Mono, and System.Drawing on Linux) cannot write frames, nor 1- and 8-bit TIFF:
+		/// the pages are written as one baseline TIFF by the Aux TIFF writer instead.
+		/// </summary>
+		private static void WriteTiff(IEnumerable<Image> images, string path) {
+			File.WriteAllBytes(path, Velvavel.Twain.Aux.Transfers.TiffWriter.Write(images.Select(Velvavel.Twain.Aux.Transfers.RasterBuffer.FromImage).ToList(), Velvavel.Tiff.Core.TiffCompression.None, new Velvavel.Twain.Aux.Transfers.TiffCompressionService()));
 		}
 
 		/// <summary>

@@ -122,7 +122,21 @@ namespace Velvavel.VirtualScanner
                 }
                 else
                 {
-                    bitmap.Save(stream, format);
+                    try
+                    {
+                        bitmap.Save(stream, format);
+                    }
+                    catch (NotImplementedException) when (format == ImageFormat.Tiff)
+                    {
+                        // libgdiplus cannot write 1- and 8-bit TIFF: the converted page is written from a 24-bit copy.
+                        stream.SetLength(0);
+                        using (var rgb = new Bitmap(Width, Height, PixelFormat.Format24bppRgb))
+                        {
+                            rgb.SetResolution(XResolution, YResolution);
+                            using (Graphics graphics = Graphics.FromImage(rgb)) graphics.DrawImage(bitmap, new Rectangle(0, 0, Width, Height));
+                            rgb.Save(stream, format);
+                        }
+                    }
                 }
                 return stream.ToArray();
             }

@@ -144,7 +144,8 @@ namespace Velvavel.VirtualScanner
             float resolution = 200;
             if (Pages.Length > 0)
             {
-                using (Bitmap first = LoadPage(0)) resolution = (float)Math.Round(first.HorizontalResolution);
+                // A page that records no resolution (a BMP without one) keeps the default.
+                using (Bitmap first = LoadPage(0)) if (first.HorizontalResolution > 0) resolution = (float)Math.Round(first.HorizontalResolution);
             }
             Caps = new Dictionary<int, CapState>
             {

@@ -32,6 +32,10 @@ public class HelperTests
         using var tiff = Image.FromFile(Path.Combine(folder, "all.tif"));
         Assert.Equal(3, tiff.GetFrameCount(FrameDimension.Page));
         Assert.Throws<ArgumentException>(() => ImageSaver.SaveMultipageTiff(Array.Empty<Image>(), Path.Combine(folder, "none.tif")));
+
+        // An 8-bit page as one TIFF: libgdiplus cannot encode it, so the TIFF writer does.
+        using (var gray = new Bitmap(8, 6, PixelFormat.Format8bppIndexed)) ImageSaver.Save(gray, Path.Combine(folder, "gray.tif"));
+        using (var loaded = Image.FromFile(Path.Combine(folder, "gray.tif"))) Assert.Equal(new Size(8, 6), loaded.Size);
     }
 
     [Fact]

@@ -42,6 +42,7 @@ public class SessionHostTests
     [InlineData(TwSX.TWSX_MEMORY, TwPixelType.TWPT_PALETTE, TwFF.TWFF_BMP, ".bmp")]
     [InlineData(TwSX.TWSX_MEMFILE, TwPixelType.TWPT_RGB, TwFF.TWFF_TIFF, ".tif")]
     [InlineData(TwSX.TWSX_FILE, TwPixelType.TWPT_RGB, TwFF.TWFF_PNG, ".png")]
+    [InlineData(TwSX.TWSX_FILE, TwPixelType.TWPT_PALETTE, TwFF.TWFF_TIFF, ".tif")]
     public async Task Each_transfer_gives_the_page_with_its_pixels(TwSX mode, TwPixelType pixelType, TwFF format, string extension)
     {
         using var host = Host();

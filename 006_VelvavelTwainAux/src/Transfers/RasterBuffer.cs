@@ -89,33 +89,43 @@ namespace Velvavel.Twain.Aux.Transfers {
                 raster.PixelType=2;
             } else {
                 raster.Palette=new int[colors];
-                bool gray=true;
                 for(int i=0; i<colors; i++) {
-                    int bgra=Marshal.ReadInt32(dib, headerSize+i*4);
-                    raster.Palette[i]=unchecked((int)0xFF000000)|(bgra&0xFFFFFF);
-                    Color color=Color.FromArgb(raster.Palette[i]);
-                    gray&=color.R==color.G&&color.G==color.B&&(bits!=8||color.R==i);
+                    raster.Palette[i]=unchecked((int)0xFF000000)|(Marshal.ReadInt32(dib, headerSize+i*4)&0xFFFFFF);
                 }
-                raster.PixelType=bits==1 ? 0 : gray ? 1 : 3;
+                raster.SetIndexedPixelType();
             }
             return raster;
         }
 
-        /// <summary>Any System.Drawing image as 24-bit RGB.</summary>
+        /// <summary>Any System.Drawing image: a 1- or 8-bit indexed bitmap keeps its bits and palette, anything else becomes 24-bit RGB.</summary>
         public static RasterBuffer FromImage(Image image) {
-            var raster=new RasterBuffer { Width=image.Width, Height=image.Height, BitsPerPixel=24, PixelType=2, Stride=image.Width*3, XResolution=image.HorizontalResolution, YResolution=image.VerticalResolution };
+            bool indexed=image.PixelFormat==PixelFormat.Format1bppIndexed||image.PixelFormat==PixelFormat.Format8bppIndexed;
+            int bits=image.PixelFormat==PixelFormat.Format1bppIndexed ? 1 : indexed ? 8 : 24;
+            var raster=new RasterBuffer { Width=image.Width, Height=image.Height, BitsPerPixel=bits, PixelType=2, Stride=(image.Width*bits+7)/8, XResolution=image.HorizontalResolution, YResolution=image.VerticalResolution };
             raster.Pixels=new byte[raster.Stride*raster.Height];
-            using(var rgb=new Bitmap(image.Width, image.Height, PixelFormat.Format24bppRgb)) {
-                using(Graphics graphics=Graphics.FromImage(rgb)) {
-                    graphics.DrawImage(image, new Rectangle(0, 0, image.Width, image.Height));
+            Bitmap bitmap=indexed ? (Bitmap)image : new Bitmap(image.Width, image.Height, PixelFormat.Format24bppRgb);
+            try {
+                if(!indexed) {
+                    using(Graphics graphics=Graphics.FromImage(bitmap)) {
+                        graphics.DrawImage(image, new Rectangle(0, 0, image.Width, image.Height));
+                    }
                 }
-                BitmapData data=rgb.LockBits(new Rectangle(0, 0, rgb.Width, rgb.Height), ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
+                BitmapData data=bitmap.LockBits(new Rectangle(0, 0, bitmap.Width, bitmap.Height), ImageLockMode.ReadOnly, bitmap.PixelFormat);
                 for(int y=0; y<raster.Height; y++) {
                     Marshal.Copy(data.Scan0+y*data.Stride, raster.Pixels, y*raster.Stride, raster.Stride);
                 }
-                rgb.UnlockBits(data);
+                bitmap.UnlockBits(data);
+            } finally {
+                if(!indexed) {
+                    bitmap.Dispose();
+                }
             }
-            SwapRedBlue(raster.Pixels);
+            if(indexed) {
+                raster.Palette=Array.ConvertAll(image.Palette.Entries, color => color.ToArgb());
+                raster.SetIndexedPixelType();
+            } else {
+                SwapRedBlue(raster.Pixels);
+            }
             return raster;
         }
 
@@ -146,6 +156,16 @@ namespace Velvavel.Twain.Aux.Transfers {
                 bitmap.UnlockBits(data);
             }
             return bitmap;
+        }
+
+        /// <summary>1 bit is BW; 8 bits are Gray when the palette is the gray ramp, Palette otherwise.</summary>
+        private void SetIndexedPixelType() {
+            bool gray=true;
+            for(int i=0; i<Palette.Length; i++) {
+                Color color=Color.FromArgb(Palette[i]);
+                gray&=color.R==color.G&&color.G==color.B&&(BitsPerPixel!=8||color.R==i);
+            }
+            PixelType=BitsPerPixel==1 ? 0 : gray ? 1 : 3;
         }
 
         /// <summary>BW is black and white, Gray a ramp, Palette the source's colours.</summary>
