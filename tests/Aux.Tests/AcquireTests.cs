@@ -94,5 +94,15 @@ public class AcquireTests
         Assert.Equal(3, image.GetFrameCount(System.Drawing.Imaging.FrameDimension.Page));
     }
 
+    [Fact]
+    public async Task File_mode_deletes_the_page_file_unless_the_request_keeps_it()
+    {
+        var (client, deleted) = await AcquireAsync(TransferMode.File);
+        await using var _ = client;
+        Assert.False(System.IO.File.Exists(Assert.IsType<string>(deleted.FilePath)));
+        await client.AcquireAsync(new AcquireRequest { Mode = TransferMode.File, Transfer = new TransferOptions { DeleteAfterTransfer = false } });
+        Assert.True(System.IO.File.Exists(client.LastTransfer.FilePath));
+    }
+
     private static Image ImageDataMaterializerOf(byte[] data) => Velvavel.Twain.Aux.Transfers.ImageDataMaterializer.TryCreateImage(data);
 }

@@ -411,7 +411,7 @@ namespace Velvavel.Twain.Aux.Client {
 
                 // Only files under the transfer folder are deleted, so a path outside it is never
                 // removed. The bytes are already in the result before the file goes.
-                if(this._options.DeleteTransferredFiles&&this.IsInsideTransferDirectory(path)) {
+                if((this._transfer?.DeleteAfterTransfer??this._options.DeleteTransferredFiles)&&this.IsInsideTransferDirectory(path)) {
                     try {
                         File.Delete(path);
                     }

@@ -173,7 +173,7 @@ namespace Velvavel.Twain.Aux.Contracts {
         public long? MaxTiffBytes { get; set; }
         public long? MaxMemoryBytes { get; set; }
         public int? PipeConnectTimeoutMs { get; set; }
-        public bool DeleteAfterTransfer { get; set; }
+        public bool? DeleteAfterTransfer { get; set; }
     }
 
     public sealed class AcquireRequest {

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.IO.Pipes;
+using System.Security.AccessControl;
+using System.Security.Principal;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -30,17 +32,47 @@ namespace Velvavel.Twain.Aux.Transfers {
         public NativeSinkDto Sink { get; }
 
         /// <summary>
-        /// The host runs as the same user here, so the pipe keeps its default access; hostSid is
-        /// carried for a host that runs as another account.
+        /// A host that runs as another account (hostSid, when it is not the current user) is also
+        /// granted read and write on the pipe; otherwise the pipe keeps its default access.
         /// </summary>
         public static NativePipeServer Create(string pipeName, string hostSid, NativeImageFormat format, long maxBytes, int connectTimeoutMs, bool materializeImage) {
-            var server=new NamedPipeServerStream(pipeName, PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+            PipeSecurity security=TryCreateSecurity(hostSid);
+            var server=security==null
+                ? new NamedPipeServerStream(pipeName, PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous)
+#if NETFRAMEWORK
+                : new NamedPipeServerStream(pipeName, PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 0, 0, security);
+#else
+                : NamedPipeServerStreamAcl.Create(pipeName, PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 0, 0, security);
+#endif
             return new NativePipeServer(server, new NativeSinkDto {
                 PipeName=pipeName,
                 Format=format,
                 MaxBytes=maxBytes,
                 ConnectTimeoutMs=connectTimeoutMs
             }, materializeImage);
+        }
+
+        /// <summary>
+        /// Full control for the current user and read and write for the host account, as
+        /// TransferDirectoryFactory grants on the transfer folder. Null when hostSid is missing or
+        /// is the current user, or where Windows security is not available.
+        /// </summary>
+        private static PipeSecurity TryCreateSecurity(string hostSid) {
+            if(string.IsNullOrWhiteSpace(hostSid)) {
+                return null;
+            }
+            try {
+                SecurityIdentifier current=WindowsIdentity.GetCurrent().User;
+                if(current==null||string.Equals(hostSid, current.Value, StringComparison.OrdinalIgnoreCase)) {
+                    return null;
+                }
+                var security=new PipeSecurity();
+                security.AddAccessRule(new PipeAccessRule(current, PipeAccessRights.FullControl, AccessControlType.Allow));
+                security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(hostSid), PipeAccessRights.ReadWrite, AccessControlType.Allow));
+                return security;
+            } catch {
+                return null;
+            }
         }
 
         /// <summary>Waits for the host within the connect timeout, then reads to the end within the byte limit.</summary>

@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using System.IO;
 using System.Runtime.InteropServices;
+using System.Text;
 using System.Threading.Tasks;
 using Microsoft.Win32.SafeHandles;
 
@@ -39,7 +40,7 @@ namespace Velvavel.Twain.Aux.Transport {
                 var startup=new StartupInfo { Size=Marshal.SizeOf<StartupInfo>(), Desktop="winsta0\\default", Flags=StartfUseStdHandles, StdInput=stdinRead, StdOutput=stdoutWrite };
                 string commandLine="\""+fullPath+"\" "+(arguments??string.Empty);
                 string directory=string.IsNullOrWhiteSpace(workingDirectory) ? Path.GetDirectoryName(fullPath) : workingDirectory;
-                if(!CreateProcessAsUser(primary, null, commandLine, IntPtr.Zero, IntPtr.Zero, true, CreateUnicodeEnvironment|CreateNoWindow, environment, directory, ref startup, out ProcessInformation information)) throw new Win32Exception();
+                if(!CreateProcessAsUser(primary, null, new StringBuilder(commandLine), IntPtr.Zero, IntPtr.Zero, true, CreateUnicodeEnvironment|CreateNoWindow, environment, directory, ref startup, out ProcessInformation information)) throw new Win32Exception();
                 CloseHandle(information.Thread);
                 var input=new FileStream(new SafeFileHandle(stdoutRead, true), FileAccess.Read);
                 var output=new FileStream(new SafeFileHandle(stdinWrite, true), FileAccess.Write);
@@ -92,7 +93,21 @@ namespace Velvavel.Twain.Aux.Transport {
         [DllImport("kernel32.dll", SetLastError=true)] private static extern bool SetHandleInformation(IntPtr handle, uint mask, uint flags);
         [DllImport("userenv.dll", SetLastError=true)] private static extern bool CreateEnvironmentBlock(out IntPtr environment, IntPtr token, bool inherit);
         [DllImport("userenv.dll")] private static extern bool DestroyEnvironmentBlock(IntPtr environment);
-        [DllImport("advapi32.dll", SetLastError=true, CharSet=CharSet.Unicode)] private static extern bool CreateProcessAsUser(IntPtr token, string application, string commandLine, IntPtr processAttributes, IntPtr threadAttributes, bool inheritHandles, uint flags, IntPtr environment, string directory, ref StartupInfo startup, out ProcessInformation information);
+        /// <summary>CreateProcessAsUserW may write into its command line, so it gets a writable buffer.</summary>
+        [DllImport("advapi32.dll", SetLastError=true, CharSet=CharSet.Unicode)]
+        private static extern bool CreateProcessAsUser(
+            IntPtr token,
+            string application,
+            StringBuilder commandLine,
+            IntPtr processAttributes,
+            IntPtr threadAttributes,
+            bool inheritHandles,
+            uint flags,
+            IntPtr environment,
+            string directory,
+            ref StartupInfo startup,
+            out ProcessInformation information);
+
         [DllImport("kernel32.dll")] private static extern uint WaitForSingleObject(IntPtr handle, uint milliseconds);
         [DllImport("kernel32.dll")] private static extern bool TerminateProcess(IntPtr process, uint exitCode);
         [DllImport("kernel32.dll")] private static extern bool CloseHandle(IntPtr handle);
