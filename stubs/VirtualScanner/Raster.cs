@@ -116,9 +116,19 @@ namespace Velvavel.VirtualScanner
             using (var stream = new MemoryStream())
             {
                 ImageFormat format = fileFormat == Cap.FfTiff ? ImageFormat.Tiff : fileFormat == Cap.FfJfif ? ImageFormat.Jpeg : fileFormat == Cap.FfPng ? ImageFormat.Png : ImageFormat.Bmp;
+                // A 24-bit copy of the converted page, for an encoder that cannot take its own pixel format.
+                void SaveRgbCopy()
+                {
+                    using (var rgb = new Bitmap(Width, Height, PixelFormat.Format24bppRgb))
+                    {
+                        rgb.SetResolution(XResolution, YResolution);
+                        using (Graphics graphics = Graphics.FromImage(rgb)) graphics.DrawImage(bitmap, new Rectangle(0, 0, Width, Height));
+                        rgb.Save(stream, format);
+                    }
+                }
                 if (format == ImageFormat.Jpeg && BitsPerPixel != 24)
                 {
-                    using (var rgb = new Bitmap(bitmap)) rgb.Save(stream, format);
+                    SaveRgbCopy();
                 }
                 else
                 {
@@ -128,14 +138,9 @@ namespace Velvavel.VirtualScanner
                     }
                     catch (NotImplementedException) when (format == ImageFormat.Tiff)
                     {
-                        // libgdiplus cannot write 1- and 8-bit TIFF: the converted page is written from a 24-bit copy.
+                        // libgdiplus cannot write 1- and 8-bit TIFF.
                         stream.SetLength(0);
-                        using (var rgb = new Bitmap(Width, Height, PixelFormat.Format24bppRgb))
-                        {
-                            rgb.SetResolution(XResolution, YResolution);
-                            using (Graphics graphics = Graphics.FromImage(rgb)) graphics.DrawImage(bitmap, new Rectangle(0, 0, Width, Height));
-                            rgb.Save(stream, format);
-                        }
+                        SaveRgbCopy();
                     }
                 }
                 return stream.ToArray();

@@ -103,22 +103,18 @@ namespace Velvavel.Twain.Aux.Transfers {
             int bits=image.PixelFormat==PixelFormat.Format1bppIndexed ? 1 : indexed ? 8 : 24;
             var raster=new RasterBuffer { Width=image.Width, Height=image.Height, BitsPerPixel=bits, PixelType=2, Stride=(image.Width*bits+7)/8, XResolution=image.HorizontalResolution, YResolution=image.VerticalResolution };
             raster.Pixels=new byte[raster.Stride*raster.Height];
-            Bitmap bitmap=indexed ? (Bitmap)image : new Bitmap(image.Width, image.Height, PixelFormat.Format24bppRgb);
-            try {
-                if(!indexed) {
-                    using(Graphics graphics=Graphics.FromImage(bitmap)) {
+            using(Bitmap rgb=indexed ? null : new Bitmap(image.Width, image.Height, PixelFormat.Format24bppRgb)) {
+                if(rgb!=null) {
+                    using(Graphics graphics=Graphics.FromImage(rgb)) {
                         graphics.DrawImage(image, new Rectangle(0, 0, image.Width, image.Height));
                     }
                 }
+                Bitmap bitmap=rgb??(Bitmap)image;
                 BitmapData data=bitmap.LockBits(new Rectangle(0, 0, bitmap.Width, bitmap.Height), ImageLockMode.ReadOnly, bitmap.PixelFormat);
                 for(int y=0; y<raster.Height; y++) {
                     Marshal.Copy(data.Scan0+y*data.Stride, raster.Pixels, y*raster.Stride, raster.Stride);
                 }
                 bitmap.UnlockBits(data);
-            } finally {
-                if(!indexed) {
-                    bitmap.Dispose();
-                }
             }
             if(indexed) {
                 raster.Palette=Array.ConvertAll(image.Palette.Entries, color => color.ToArgb());
