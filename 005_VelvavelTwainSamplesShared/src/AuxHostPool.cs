@@ -170,18 +170,18 @@ public sealed class AuxHostPoolEntry(string architecture, TwainAuxClient client)
         try {
             await this.EnsureDsmAsync(cancellationToken);
             var state = await this.Client.GetStateAsync(cancellationToken);
-            // An already open source is read as it is. The item's source is opened only when no
-            // source is open.
-            if (state?.IsSourceOpen != true) {
-                await this.Client.Host.SetDefaultSourceAsync(new() { Index = item.Source.Index }, cancellationToken);
-                await this.Client.OpenDataSourceAsync(cancellationToken);
+            // Any open source is closed so that the item's source is the one read.
+            if (state?.IsSourceOpen == true) {
+                await this.Client.CloseDataSourceAsync(cancellationToken);
             }
+            await this.Client.Host.SetDefaultSourceAsync(new() { Index = item.Source.Index }, cancellationToken);
+            await this.Client.OpenDataSourceAsync(cancellationToken);
             StringBuilder builder = new();
             foreach (var name in new[] { "XResolution", "YResolution", "IPixelType", "IXferMech", "ImageFileFormat" }) {
                 try {
                     var value = await this.Client.Host.GetCapabilityAsync(new() { Name = name }, cancellationToken);
                     builder.AppendLine($"{name}: {value.Kind}");
-                } catch (Exception ex) {
+                } catch (Exception ex) when (ex is not OperationCanceledException) {
                     builder.AppendLine($"{name}: n/a ({ex.Message})");
                 }
             }

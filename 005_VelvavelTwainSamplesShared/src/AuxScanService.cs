@@ -102,14 +102,14 @@ public sealed class AuxScanService : IAsyncDisposable {
             StringBuilder builder = new();
             foreach (var name in new[] { "XResolution", "YResolution", "IPixelType", "IXferMech", "ImageFileFormat" }) {
                 // Each capability is read on its own. A failure adds an "n/a" line instead of
-                // dropping the rest.
+                // dropping the rest; a cancellation ends the summary.
                 try {
                     var value = await this.Client.Host.GetCapabilityAsync(new() {
                         Name = name,
                         Operation = CapabilityOperation.GetCurrent
                     }, cancellationToken);
                     builder.AppendLine($"{name}: {Format(value)}");
-                } catch (Exception ex) {
+                } catch (Exception ex) when (ex is not OperationCanceledException) {
                     builder.AppendLine($"{name}: n/a ({ex.Message})");
                 }
             }
@@ -137,7 +137,7 @@ public sealed class AuxScanService : IAsyncDisposable {
                 ShowUI = options.ShowUI,
                 DisableAfterAcquire = true,
                 Transfer = new() {
-                    NativeFormat = NativeImageFormat.TiffPackBits,
+                    NativeFormat = this._options.NativeFormat,
                     TransferDirectory = this._options.TransferDirectory,
                     TiffCompression = options.TiffCompression,
                     DeleteAfterTransfer = false

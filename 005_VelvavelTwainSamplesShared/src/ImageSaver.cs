@@ -24,7 +24,8 @@ namespace Velvavel.Twain.Samples.Shared {
 		}
 		public static Image FromBytes(byte[] data) {
 			using var stream=new MemoryStream(data);
-			return new Bitmap(stream);
+			using Image image=Image.FromStream(stream);
+			return new Bitmap(image);
 		}
 		public static byte[] ToBytes(Image image, ImageFormat format) {
 			using var stream=new MemoryStream();

@@ -201,6 +201,9 @@ public sealed class ScanService : IScanService {
             var streams = this._services.ResolveNamed<IStreamProvider>("memory");
             this._log.Info($"Scoped scan service uses '{streams.GetType().Name}' as named IStreamProvider.");
             twain.Acquire();
+        } catch {
+            result.Dispose();
+            throw;
         } finally {
             twain.EndXfer -= OnEndXfer;
             twain.FileXferEvent -= OnFileXfer;
@@ -209,8 +212,9 @@ public sealed class ScanService : IScanService {
             this._scanSession.Touch("acquire finished");
         }
 
-        // On failure, any pages already collected are dropped along with the exception.
+        // On failure, any pages already collected are disposed and dropped with the exception.
         if (acquireError is not null) {
+            result.Dispose();
             throw new InvalidOperationException("TWAIN acquire failed: " + acquireError.Message, acquireError);
         }
         // Read after the scan, so it shows the values the device kept.

@@ -60,6 +60,24 @@ public class DispatcherTests
         Assert.Throws<ObjectDisposedException>(() => dispatcher.Post(() => { }));
     }
 
+    [Fact]
+    public async Task Aux_StaDispatcher_takes_work_right_after_Start_and_cancels_what_never_ran_at_dispose()
+    {
+        var dispatcher = new Velvavel.Twain.Aux.Threading.StaDispatcher();
+        dispatcher.Start();
+        using var started = new ManualResetEventSlim();
+        using var gate = new ManualResetEventSlim();
+        Task running = dispatcher.InvokeAsync(() => { started.Set(); gate.Wait(); });
+        started.Wait();
+        Task<int> queued = dispatcher.InvokeAsync(() => 2);
+        Task disposing = dispatcher.DisposeAsync().AsTask();
+        gate.Set();
+        await disposing;
+        await running;
+        Assert.Same(queued, await Task.WhenAny(queued, Task.Delay(5000)));
+        Assert.True(queued.IsCanceled);
+    }
+
     public sealed class Ping { public string Text; }
     public sealed class Scoped : IDisposable { public bool Disposed; public void Dispose() => Disposed = true; }
 

@@ -188,8 +188,10 @@ namespace Velvavel.Twain.Aux.Client {
                 return;
             }
 
-            // This is reached when pipe setup failed before any read was started.
+            // This is reached when pipe setup failed before any read was started. A server that
+            // was created before the failure is disposed here.
             if(this._nativeFallback) {
+                await this.DisposeNativeServerAsync().ConfigureAwait(false);
                 await this.TryFetchMemoryFallbackAsync(args.Dto.ImageIndex).ConfigureAwait(false);
             }
         }

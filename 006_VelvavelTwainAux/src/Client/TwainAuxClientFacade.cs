@@ -119,14 +119,25 @@ public sealed class TwainAuxClient : System.IAsyncDisposable
         }
 
         ServiceContainer container = new();
-        container.RegisterInstance(options);
-        container.RegisterInstance(transport);
-        container.Register(_ => new TwainAuxClientSession(transport, options), ServiceLifetime.Singleton);
-        // ConfigureServices runs after the default registrations and before the session is
-        // resolved.
-        options.ConfigureServices?.Invoke(container);
+        TwainAuxClientSession session;
+        try
+        {
+            container.RegisterInstance(options);
+            container.RegisterInstance(transport);
+            container.Register(_ => new TwainAuxClientSession(transport, options), ServiceLifetime.Singleton);
+            // ConfigureServices runs after the default registrations and before the session is
+            // resolved.
+            options.ConfigureServices?.Invoke(container);
 
-        TwainAuxClientSession session = container.Resolve<TwainAuxClientSession>();
+            session = container.Resolve<TwainAuxClientSession>();
+        }
+        catch
+        {
+            // Without a session the started transport (and its host process) is disposed here.
+            await transport.DisposeAsync().ConfigureAwait(false);
+            await container.DisposeAsync().ConfigureAwait(false);
+            throw;
+        }
         try
         {
             await session.InitializeAsync(cancellationToken).ConfigureAwait(false);

@@ -22,7 +22,7 @@ namespace Velvavel.Twain.Aux.Composition {
 
         public IComponent Component { get; }
 
-        public IContainer Container => null;
+        public IContainer Container => _container;
 
         public bool DesignMode { get; set; }
 

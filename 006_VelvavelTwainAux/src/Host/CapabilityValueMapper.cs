@@ -173,16 +173,16 @@ namespace Velvavel.Twain.Aux.Host {
             }
 
             // Taken whenever either array field is set, whatever the Kind. Without an array
-            // expected type the elements stay boxed longs. A null ArrayValues yields an empty
-            // array.
+            // expected type the elements stay boxed longs or doubles. ArrayValues wins over
+            // FloatArrayValues, and with neither the array is empty.
             if(value.Kind==CapabilityValueKind.IntArray || value.ArrayValues!=null || value.FloatArrayValues!=null) {
                 Type elementType=expectedType!=null && expectedType.IsArray
                     ? expectedType.GetElementType()
                     : typeof(object);
-                long[] values=value.ArrayValues ?? new long[0];
+                Array values=(Array)value.ArrayValues ?? (Array)value.FloatArrayValues ?? new long[0];
                 Array array=Array.CreateInstance(elementType, values.Length);
                 for(int i=0; i<values.Length; i++) {
-                    array.SetValue(ConvertValue(values[i], elementType), i);
+                    array.SetValue(ConvertValue(values.GetValue(i), elementType), i);
                 }
                 return array;
             }

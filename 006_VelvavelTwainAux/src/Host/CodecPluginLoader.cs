@@ -140,8 +140,13 @@ namespace Velvavel.Twain.Aux.Host {
                     }
                     string fileName=assemblyName+".dll";
                     // Folders are searched in set order, and the first folder with a matching file
-                    // name wins. Returning null leaves the load to fail normally.
-                    foreach(string root in ResolverDirectories) {
+                    // name wins. Returning null leaves the load to fail normally. The set is copied
+                    // under the lock, because Load may add a folder meanwhile.
+                    string[] roots;
+                    lock(ResolverSync) {
+                        roots=ResolverDirectories.ToArray();
+                    }
+                    foreach(string root in roots) {
                         string candidate=Path.Combine(root,fileName);
                         if(File.Exists(candidate)) {
                             return Assembly.LoadFrom(candidate);

@@ -354,6 +354,9 @@ namespace Velvavel.Twain.Aux.Host {
 
         public ColorPaletteDto GetDefaultPalette() {
             var palette = _twain.Palette.GetDefault();
+            if(palette == null) {
+                throw new InvalidOperationException("The data source does not provide a default palette.");
+            }
             return new ColorPaletteDto {
                 Entries = palette.Colors.Select(color => color.ToArgb()).ToArray()
             };
@@ -417,9 +420,11 @@ namespace Velvavel.Twain.Aux.Host {
             if(_hostForm != null) {
                 try {
                     // The form is closed on its own thread. Errors while closing are ignored, so
-                    // disposal always finishes.
+                    // disposal always finishes. The queued close keeps its own reference, because
+                    // the field is cleared below.
+                    var hostForm = _hostForm;
                     if(_hostForm.InvokeRequired) {
-                        _hostForm.BeginInvoke((Action)(() => _hostForm.Close()));
+                        _hostForm.BeginInvoke((Action)(() => hostForm.Close()));
                     } else {
                         _hostForm.Close();
                     }
@@ -452,10 +457,12 @@ namespace Velvavel.Twain.Aux.Host {
                 return;
             }
             // A zero handle leaves the current parent unchanged. Any earlier wrapper is released
-            // before a new handle is wrapped.
+            // before a new handle is wrapped; the client's window belongs to another process, so
+            // a new wrapper is assigned its handle.
             if(parentWindow.Mode == ParentWindowMode.NativeHandle && parentWindow.Handle != 0) {
                 _parentWindow?.ReleaseHandle();
-                _parentWindow = NativeWindow.FromHandle(new IntPtr(parentWindow.Handle));
+                _parentWindow = new NativeWindow();
+                _parentWindow.AssignHandle(new IntPtr(parentWindow.Handle));
                 _twain.Parent = _parentWindow;
             }
         }

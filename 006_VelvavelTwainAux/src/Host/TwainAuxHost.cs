@@ -30,11 +30,13 @@ namespace Velvavel.Twain.Aux.Host {
             dispatcher.Start();
 
             var container = new ServiceContainer();
-            container.RegisterInstance(options);
-            container.RegisterInstance(dispatcher);
-            configure?.Invoke(container);
-
             try {
+                // Setup is inside the try, so a failing configure still disposes the started
+                // dispatcher and the container.
+                container.RegisterInstance(options);
+                container.RegisterInstance(dispatcher);
+                configure?.Invoke(container);
+
                 await AuxHostEndpoint
                     .RunAsync(transport, engineFactory, dispatcher, options, cancellationToken)
                     .ConfigureAwait(false);
@@ -57,22 +59,24 @@ namespace Velvavel.Twain.Aux.Host {
             dispatcher.Start();
 
             var container = new ServiceContainer();
-            TransferSession transfer;
-            transfer=new TransferSession() { Format=options.NativeFormat };
-            container.RegisterInstance(options);
-            container.RegisterInstance(dispatcher);
-            container.RegisterInstance(transfer);
-            container.Register<IStreamProvider>(_ => new NamedPipeStreamProvider(transfer), ServiceLifetime.Singleton);
-            // The lambda reads transfer.Format when the handler is first resolved, not at
-            // registration. As a singleton, the handler is created once.
-            container.Register<IImageHandler>(_ => ImageHandlerFactory.Create(transfer.Format), ServiceLifetime.Singleton);
-            configure?.Invoke(container);
-            var compressionService=new TiffCompressionService();
-            CodecPluginLoader.Load(container, compressionService, options);
-            container.RegisterInstance<ITiffCompressionService>(compressionService);
-
             Twain32? twain = null;
             try {
+                // Setup is inside the try, so a failing configure or plugin load still disposes
+                // the started dispatcher and the container.
+                TransferSession transfer;
+                transfer=new TransferSession() { Format=options.NativeFormat };
+                container.RegisterInstance(options);
+                container.RegisterInstance(dispatcher);
+                container.RegisterInstance(transfer);
+                container.Register<IStreamProvider>(_ => new NamedPipeStreamProvider(transfer), ServiceLifetime.Singleton);
+                // The lambda reads transfer.Format when the handler is first resolved, not at
+                // registration. As a singleton, the handler is created once.
+                container.Register<IImageHandler>(_ => ImageHandlerFactory.Create(transfer.Format), ServiceLifetime.Singleton);
+                configure?.Invoke(container);
+                var compressionService=new TiffCompressionService();
+                CodecPluginLoader.Load(container, compressionService, options);
+                container.RegisterInstance<ITiffCompressionService>(compressionService);
+
                 // Twain32 is created on the dispatcher thread so that it and every later call on
                 // it share one thread. A blank DsmPath keeps Twain32's own default.
                 twain = await dispatcher.InvokeAsync(() => {

@@ -20,6 +20,7 @@ namespace Velvavel.Twain.Aux.Threading {
         private Thread _thread;
         private volatile bool _running;
         private readonly object _sync=new object();
+        private readonly CancellationTokenSource _stopped=new CancellationTokenSource();
         private int _disposed;
 
         /// <summary>
@@ -70,12 +71,18 @@ namespace Velvavel.Twain.Aux.Threading {
             // Keeps awaiters' continuations from running inline on the STA thread when the result
             // is set.
             var completion=new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
+            // Disposal cancels the task of an item that never ran, so its caller does not wait
+            // forever.
+            var registration=_stopped.Token.Register(()=>completion.TrySetCanceled());
             Post(()=> {
                 try {
                     completion.TrySetResult(func());
                 }
                 catch(Exception ex) {
                     completion.TrySetException(ex);
+                }
+                finally {
+                    registration.Dispose();
                 }
             });
             return completion.Task;
@@ -148,7 +155,8 @@ namespace Velvavel.Twain.Aux.Threading {
                 return;
             }
 
-            // The loop stops on its next pass, and items still queued are never run.
+            // The loop stops on its next pass, and items still queued are never run: their tasks
+            // are cancelled once the thread has stopped.
             _running=false;
             _queue.CompleteAdding();
             Thread thread=_thread;
@@ -158,6 +166,7 @@ namespace Velvavel.Twain.Aux.Threading {
                 await Task.Run(()=>thread.Join(TimeSpan.FromSeconds(5)))
                     .ConfigureAwait(false);
             }
+            _stopped.Cancel();
         }
 
         private void Run() {

@@ -200,8 +200,7 @@ public sealed class MainForm : Form
         // file on disk.
         if (image is null && result.Data is { Length: > 0 })
         {
-            using var ms = new System.IO.MemoryStream(result.Data);
-            image = new System.Drawing.Bitmap(ms);
+            image = ImageSaver.FromBytes(result.Data);
         }
         if (image is null && !string.IsNullOrWhiteSpace(result.FilePath) && System.IO.File.Exists(result.FilePath))
         {
