@@ -50,7 +50,8 @@ public sealed class MainWindow:Window {
     }
     private static Button Button(string text,Action action) {
         var b=new Button { Content=text,Padding=new Thickness(8,3,8,3),Margin=new Thickness(3) };
-        b.Click+=(_,_)=>action();
+        // Like the async overload, an exception is shown rather than ending the application.
+        b.Click+=(_,_)=> { try { action(); } catch(Exception ex) { MessageBox.Show(ex.ToString(),text); } };
         return b;
     }
     private async Task ConnectAsync() {

@@ -288,7 +288,7 @@ public sealed partial class TwainSessionHost : IDisposable
             try
             {
                 // Memory transfers are flushed here. Buffered strips become a .bmp, and raw
-                // memory-file bytes are always labelled .tif.
+                // memory-file bytes take the extension of the negotiated file format.
                 if (memoryAssembler is not null)
                 {
                     SavePage(memoryAssembler.ToBmp(), ".bmp", currentImageInfo, currentExtendedInfo);
@@ -296,7 +296,7 @@ public sealed partial class TwainSessionHost : IDisposable
                 }
                 else if (memoryFileBuffer is not null)
                 {
-                    SavePage(memoryFileBuffer.ToArray(), ".tif", currentImageInfo, currentExtendedInfo);
+                    SavePage(memoryFileBuffer.ToArray(), ImageSaver.ExtensionFor(actualFormat), currentImageInfo, currentExtendedInfo);
                     memoryFileBuffer.Dispose();
                     memoryFileBuffer = null;
                 }

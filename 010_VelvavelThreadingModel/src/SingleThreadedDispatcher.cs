@@ -267,10 +267,16 @@ namespace Velvavel.ThreadingModel
 
             // Waiting on the dispatcher thread would block the loop that sets _stoppedEvent. Other
             // threads wait at most DisposeTimeout and then return even if the thread is still
-            // running.
-            if (!IsDispatcherThread)
+            // running. Once the thread has stopped, nothing waits on the events any more, so they
+            // and the shutdown source are released.
+            if (!IsDispatcherThread && _stoppedEvent.Wait(_options.DisposeTimeout))
             {
-                _stoppedEvent.Wait(_options.DisposeTimeout);
+                _queueEvent.Dispose();
+                _continuationEvent.Dispose();
+                _shutdownEvent.Dispose();
+                _startedEvent.Dispose();
+                _stoppedEvent.Dispose();
+                _shutdownSource.Dispose();
             }
         }
 

@@ -109,18 +109,18 @@ namespace Velvavel.ThreadingModel
                 object[] args = call.Args;
                 object result = InvokeCore(call.MethodBase, args);
                 ParameterInfo[] parameters = call.MethodBase.GetParameters();
-                var outputs = new List<object>(parameters.Length);
+                var outputs = new object[parameters.Length];
                 // MethodBase.Invoke writes ref and out values back into args, so outputs are
-                // collected from there in parameter order.
+                // taken from there, each at its parameter's position.
                 for (int index = 0; index < parameters.Length; index++)
                 {
                     if (parameters[index].ParameterType.IsByRef)
                     {
-                        outputs.Add(args[index]);
+                        outputs[index] = args[index];
                     }
                 }
 
-                return new ReturnMessage(result, outputs.ToArray(), outputs.Count, call.LogicalCallContext, call);
+                return new ReturnMessage(result, outputs, outputs.Length, call.LogicalCallContext, call);
             }
             catch (Exception exception)
             {

@@ -248,8 +248,8 @@ namespace Velvavel.Twain.DS.DirectX.UI
             }
         }
         /// <summary>
-        /// Items are added in the fixed order VGA, HD, FHD, 2560 x 1440, and the selection code
-        /// below picks items by their position in that order.
+        /// Items are added in the fixed order VGA, HD, FHD, 2560 x 1440, each only when offered, so
+        /// the selection code below finds items by their label, not their position.
         /// </summary>
         void InitCmbRez()
         {
@@ -281,7 +281,7 @@ namespace Velvavel.Twain.DS.DirectX.UI
 
                 // 2560 × 1440 해상도는 5MP 설정이 있는 경우에만 출력
                 sz = _AvaCamRezs.Find(x => x.Width.Equals(sz5MP_WIDE.Width) && x.Height.Equals(sz5MP_WIDE.Height));
-                if (sz.Width <= 0 || sz.Height <= 0)
+                if (sz.Width > 0 && sz.Height > 0)
                 {
                     if (_Ava5MPCapture)
                         cbItems.Items.Add(new DevExpress.XtraEditors.Controls.ComboBoxItem(DefGrp.STR_5M_WIDE));
@@ -290,29 +290,35 @@ namespace Velvavel.Twain.DS.DirectX.UI
                 // This clears any selection, so a _CamRez that matches none of the four sizes
                 // leaves nothing selected.
                 cmbEdRez.SelectedIndex = -1;
+                // The position of a label in the list, or -1 when it was not added.
+                int IndexOf(string label)
+                {
+                    for (int i = 0; i < cbItems.Items.Count; i++)
+                        if (cbItems.Items[i].ToString().Equals(label))
+                            return i;
+                    return -1;
+                }
 
                 if ((_CamRez.Width.Equals(szVGA.Width) && _CamRez.Height.Equals(szVGA.Height))) // VGA 일 경우
                 {
-                    cmbEdRez.SelectedIndex = 0;
+                    cmbEdRez.SelectedIndex = IndexOf(DefGrp.STR_VGA);
                 }
                 else if ((_CamRez.Width.Equals(szHD.Width) && _CamRez.Height.Equals(szHD.Height))) // HD <- 720p (1280 × 720)
                 {
-                    cmbEdRez.SelectedIndex = 1;
+                    cmbEdRez.SelectedIndex = IndexOf(DefGrp.STR_HD);
                 }
                 else if ((_CamRez.Width.Equals(szFHD.Width) && _CamRez.Height.Equals(szFHD.Height))) // FHD <- 1080p (1920 × 1080)
                 {
-                    // Falls back to index 1 when the list holds fewer than three items.
-                    cmbEdRez.SelectedIndex = 1;
-                    if (cmbEdRez.Properties.Items.Count > 2)
-                        if (cmbEdRez.Properties.Items[2] != null)
-                            cmbEdRez.SelectedIndex = 2;
+                    // Falls back to HD when FHD is not listed.
+                    cmbEdRez.SelectedIndex = IndexOf(DefGrp.STR_HD);
+                    if (IndexOf(DefGrp.STR_FHD) >= 0)
+                        cmbEdRez.SelectedIndex = IndexOf(DefGrp.STR_FHD);
                 }
                 else if ((_CamRez.Width.Equals(sz5MP_WIDE.Width) && _CamRez.Height.Equals(sz5MP_WIDE.Height))) // 5mp : 1440p
                 {
-                    cmbEdRez.SelectedIndex = 1; // 최소한 HD 선택하도록 처리
-                    if (cmbEdRez.Properties.Items.Count > 3)
-                        if (cmbEdRez.Properties.Items[3] != null)
-                            cmbEdRez.SelectedIndex = 3;
+                    cmbEdRez.SelectedIndex = IndexOf(DefGrp.STR_HD); // 최소한 HD 선택하도록 처리
+                    if (IndexOf(DefGrp.STR_5M_WIDE) >= 0)
+                        cmbEdRez.SelectedIndex = IndexOf(DefGrp.STR_5M_WIDE);
                 }
             }
             catch (System.Exception exc)

@@ -58,7 +58,7 @@ namespace Velvavel.Twain.DS.DirectX.UI {
 
 				int selectedIndex = -1;
 
-				if(_AvaCamRezs.Capacity > 0) {
+				if(_AvaCamRezs.Count > 0) {
 					this.cmbEdRez.Properties.TextEditStyle = TextEditStyles.DisableTextEditor;
 					DevExpress.XtraEditors.Controls.ComboBoxItemCollection p = this.cmbEdRez.Properties.Items;
 					p.BeginUpdate();

@@ -50,7 +50,7 @@ public class SettingsControlTests
     [Fact]
     public void RevXtraUserControl_offers_the_camera_sizes_and_selects_the_current_one()
     {
-        var control = new RevXtraUserControl(Revised(Camera, new Size(1920, 1080), "1200", fiveMp: true, testMode: false));
+        var control = new RevXtraUserControl(Revised(new List<Size>(Camera) { new Size(2560, 1440) }, new Size(1920, 1080), "1200", fiveMp: true, testMode: false));
         var sizes = Show<ComboBoxEdit>(control, out Form form, "cmbEdRez");
         using (form)
         {
@@ -60,9 +60,19 @@ public class SettingsControlTests
             Assert.Equal(new Size(2560, 1440), control._CamRez);
         }
 
-        var withoutFiveMp = new RevXtraUserControl(Revised(new List<Size> { new Size(640, 480), new Size(2560, 1440) }, new Size(640, 480), "0", fiveMp: true, testMode: false));
+        var withoutFiveMp = new RevXtraUserControl(Revised(new List<Size> { new Size(640, 480), new Size(2560, 1440) }, new Size(640, 480), "0", fiveMp: false, testMode: false));
         var listed = Show<ComboBoxEdit>(withoutFiveMp, out Form shown, "cmbEdRez");
         using (shown) Assert.Equal(new[] { DefGrp.STR_VGA }, Items(listed));
+
+        // A camera without VGA or 2560 x 1440: the current HD is the item selected, by its label.
+        var withoutVga = new RevXtraUserControl(Revised(new List<Size> { new Size(1280, 720), new Size(1920, 1080) }, new Size(1280, 720), "0", fiveMp: true, testMode: false));
+        var offered = Show<ComboBoxEdit>(withoutVga, out Form third, "cmbEdRez");
+        using (third)
+        {
+            Assert.Equal(new[] { DefGrp.STR_HD, DefGrp.STR_FHD }, Items(offered));
+            Assert.Equal(DefGrp.STR_HD, offered.SelectedItem.ToString());
+            Assert.Equal(new Size(1280, 720), withoutVga._CamRez);
+        }
     }
 
     [Theory]

@@ -10,6 +10,7 @@ public class ProxyTests
         event EventHandler Pinged;
         int Thread();
         void Ping();
+        int Divide(int dividend, int divisor, out int remainder);
     }
 
     public sealed class Worker : IWorker
@@ -17,6 +18,7 @@ public class ProxyTests
         public event EventHandler Pinged;
         public int Thread() => System.Threading.Thread.CurrentThread.ManagedThreadId;
         public void Ping() => Pinged?.Invoke(this, EventArgs.Empty);
+        public int Divide(int dividend, int divisor, out int remainder) { remainder = dividend % divisor; return dividend / divisor; }
     }
 
     private sealed class RecordingContext : SynchronizationContext
@@ -36,6 +38,8 @@ public class ProxyTests
         using var proxy = new SingleThreadedProxy(typeof(IWorker), typeof(Worker), dispatcher);
         var worker = proxy.GetTransparentProxy<IWorker>();
         Assert.Equal(dispatcher.ThreadId, worker.Thread());
+        Assert.Equal(4, worker.Divide(30, 7, out int remainder));
+        Assert.Equal(2, remainder);
 
         var context = new RecordingContext();
         var previous = SynchronizationContext.Current;
