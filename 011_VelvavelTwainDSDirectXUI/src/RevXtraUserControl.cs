@@ -310,15 +310,13 @@ namespace Velvavel.Twain.DS.DirectX.UI
                 else if ((_CamRez.Width.Equals(szFHD.Width) && _CamRez.Height.Equals(szFHD.Height))) // FHD <- 1080p (1920 × 1080)
                 {
                     // Falls back to HD when FHD is not listed.
-                    cmbEdRez.SelectedIndex = IndexOf(DefGrp.STR_HD);
-                    if (IndexOf(DefGrp.STR_FHD) >= 0)
-                        cmbEdRez.SelectedIndex = IndexOf(DefGrp.STR_FHD);
+                    int fhd = IndexOf(DefGrp.STR_FHD);
+                    cmbEdRez.SelectedIndex = fhd >= 0 ? fhd : IndexOf(DefGrp.STR_HD);
                 }
                 else if ((_CamRez.Width.Equals(sz5MP_WIDE.Width) && _CamRez.Height.Equals(sz5MP_WIDE.Height))) // 5mp : 1440p
                 {
-                    cmbEdRez.SelectedIndex = IndexOf(DefGrp.STR_HD); // 최소한 HD 선택하도록 처리
-                    if (IndexOf(DefGrp.STR_5M_WIDE) >= 0)
-                        cmbEdRez.SelectedIndex = IndexOf(DefGrp.STR_5M_WIDE);
+                    int wide = IndexOf(DefGrp.STR_5M_WIDE);
+                    cmbEdRez.SelectedIndex = wide >= 0 ? wide : IndexOf(DefGrp.STR_HD); // 최소한 HD 선택하도록 처리
                 }
             }
             catch (System.Exception exc)
