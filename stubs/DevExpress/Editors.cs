@@ -1,5 +1,6 @@
-// Stand-in for the DevExpress WinForms controls that part 011 draws with (no registry serves the
-// suite): thin WinForms controls with the members that its files call.
+// Stand-in for the DevExpress WinForms controls that the camera data source UI
+// (Velvavel.Twain.DS.DirectX.UI) draws with (no registry serves the suite): thin WinForms controls
+// with the members that its files call.
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -1,5 +1,6 @@
-// Stand-in for the DevExpress layout and behavior types that part 011 uses (no registry serves the
-// suite): a table panel over TableLayoutPanel and an empty behavior manager.
+// Stand-in for the DevExpress layout and behavior types that the camera data source UI
+// (Velvavel.Twain.DS.DirectX.UI) uses (no registry serves the suite): a table panel over
+// TableLayoutPanel and an empty behavior manager.
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Windows.Forms;
@@ -77,7 +78,7 @@ namespace DevExpress.Utils.Layout
 
 namespace DevExpress.Utils.Behaviors
 {
-    /// <summary>Attaches behaviors to controls; part 011 attaches none.</summary>
+    /// <summary>Attaches behaviors to controls; the camera data source UI attaches none.</summary>
     public class BehaviorManager : Component, ISupportInitialize
     {
         public BehaviorManager(IContainer container) => container?.Add(this);
