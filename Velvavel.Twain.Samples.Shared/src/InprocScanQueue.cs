@@ -1,5 +1,4 @@
 using System;
-using System.Drawing;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -8,107 +7,100 @@ using Velvavel.ThreadingModel;
 using Velvavel.ThreadingModel.DependencyInjection;
 
 namespace Velvavel.Twain.Samples.Shared {
-	// Queue messages crossing STA contexts are semantic requests/responses only.
-	// No scanner object, image stream/resource, UI state, or session object is constructed on the caller.
-	public sealed class InprocScanRequest {
-		public InprocScanRequest(ScanOptions options) {
-			Options=options;
-		}
-
-		public ScanOptions Options { get; }
-		/// <summary>
-		/// RunContinuationsAsynchronously keeps the awaiting caller's continuation from running
-		/// inline on the thread that completes the request.
-		/// </summary>
-		public TaskCompletionSource<ScanResult> Completion { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
-	}
-
 	/// <summary>
-	/// Request-scoped state created/disposed inside the scanner message handler.
+	/// Reports scanner-queue failures without exposing STA scanner objects to the application context.
 	/// </summary>
-	public sealed class InprocScanSession:IDisposable {
+	public sealed class InprocQueueErrorHandler:IQueueMessageErrorHandler {
 		private readonly IAppLog _log;
 
 		[ServiceRequired]
-		public InprocScanSession(IAppLog log) {
-			_log=log;
-		}
-
-		public System.Collections.Generic.List<Image> Pages { get; } = new();
-		public string Summary { get; set; }=string.Empty;
-
-		public void Touch(string message) => _log.Info($"[inproc session] {message}");
-		public void Dispose() => _log.Info($"[inproc session] disposed; pages={Pages.Count}");
-	}
-
-	/// <summary>
-	/// Runs on the scanner thread; all TWAIN object access is synchronous inside this method.
-	/// </summary>
-	public sealed class InprocScanRequestHandler:IQueueMessageHandler<InprocScanRequest> {
-		private readonly ITwainScanner _scanner;
-		private readonly InprocScanSession _session;
-		private readonly IAppLog _log;
-
-		[ServiceRequired]
-		public InprocScanRequestHandler(ITwainScanner scanner, InprocScanSession session, IAppLog log) {
-			_scanner=scanner;
-			_session=session;
+		public InprocQueueErrorHandler(IAppLog log) {
 			_log=log;
 		}
 
 		/// <summary>
-		/// Pages are gathered from PageTransferred while Acquire runs. Both handlers are detached
-		/// in finally so the shared scanner does not feed an old result.
+		/// Faulting the request's completion keeps a caller awaiting PostAsync from hanging. Other
+		/// message types are only logged.
 		/// </summary>
-		public Task HandleAsync(InprocScanRequest message, CancellationToken cancellationToken) {
-			var result=new ScanResult();
-			EventHandler<ScanPageEventArgs> pageHandler=(_,page)=>result.Pages.Add(page.Image);
-			EventHandler<ScanErrorEventArgs> errorHandler=(_,error)=>_log.Error("Inproc scan error.", error.Exception);
-			_scanner.PageTransferred+=pageHandler;
-			_scanner.ScanError+=errorHandler;
+		public Task HandleAsync(object message, Exception error, CancellationToken cancellationToken) {
+			_log.Error($"Inproc queue error: {message.GetType().Name}", error);
+			if(message is InprocScanRequest request) {
+				request.Completion.TrySetException(error);
+			}
+			return Task.CompletedTask;
+		}
+	}
 
-			try {
-				_session.Touch("opening source");
-				_scanner.OpenDsm();
-				// Any open source is closed before SourceIndex changes, then reopened with the new
-				// index.
-				_scanner.CloseDataSource();
-				_scanner.SourceIndex=message.Options.SourceIndex;
-				_scanner.OpenDataSource();
-				_scanner.SetShowUI(message.Options.ShowUI);
-				// A capability the source rejects is logged at Info level, and the scan goes on.
-				Try(()=>_scanner.SetResolution(message.Options.Dpi));
-				Try(()=>_scanner.SetPixelType(message.Options.PixelType));
-				Try(()=>_scanner.SetTransferMode(message.Options.TransferMode));
-				Try(()=>_scanner.SetFileFormat(message.Options.FileFormat));
-				_session.Summary=_scanner.GetCapabilitiesSummary();
-				_scanner.Acquire();
-				result.Summary=_session.Summary;
-				// TrySet* keeps a second completion attempt, such as one from the queue error
-				// handler, harmless.
-				message.Completion.TrySetResult(result);
-				return Task.CompletedTask;
-			} catch(Exception ex) {
-				// On failure the pages already received are disposed, because they never reach the
-				// caller.
-				foreach(var image in result.Pages) {
-					image.Dispose();
+	/// <summary>
+	/// Scanner component container. Its singleton dispatcher is the dedicated TWAIN STA.
+	/// </summary>
+	public sealed class InprocScanQueue:IAsyncDisposable {
+		private readonly ServiceContainer _container;
+		private readonly SingleThreadedDispatcher _dispatcher;
+
+		public InprocScanQueue(IWin32Window parent, IAppLog log) {
+			_container=new(new ServiceContainerConfiguration() {
+				ListenerType=typeof(Velvavel.IoC.IListener)
+			});
+			_container.RegisterInstance(log);
+			// The named dispatcher "twain" runs on its own thread, and the proxy registered under
+			// the same name uses it. Handlers get five minutes and disposal gets ten seconds.
+			_container.RegisterSingleThreadedDispatcher("twain", options => {
+				options.ThreadName="VELVAVEL TWAIN STA";
+				options.HandlerTimeout=TimeSpan.FromMinutes(5);
+				options.DisposeTimeout=TimeSpan.FromSeconds(10);
+			});
+			// As a singleton, every request handler and GetSourcesAsync share one scanner object.
+			_container.RegisterSingleThreadedProxy<ITwainScanner, TwainScanner>("twain", ServiceLifetime.Singleton, parent);
+			_container.Register<InprocScanSession, InprocScanSession>(ServiceLifetime.Scoped);
+			_container.RegisterQueueMessageHandler<InprocScanRequest, InprocScanRequestHandler>(ServiceLifetime.Transient);
+			_container.RegisterQueueErrorHandler<InprocQueueErrorHandler>(ServiceLifetime.Singleton);
+			_dispatcher=_container.ResolveNamed<SingleThreadedDispatcher>("twain");
+		}
+
+		/// <summary>
+		/// Post returns at once, and the result arrives through the request's completion source.
+		/// </summary>
+		public Task<ScanResult> PostAsync(ScanOptions options, CancellationToken cancellationToken=default) {
+			var request=new InprocScanRequest(options);
+			_dispatcher.Post(request);
+			return WaitWithCancellationAsync(request.Completion.Task, cancellationToken);
+		}
+
+		public Task<string[]> GetSourcesAsync() {
+			// These calls go through the proxy directly, not through the request queue.
+			var scanner=_container.Resolve<ITwainScanner>();
+			return Task.Run(()=>{
+				scanner.OpenDsm();
+				var sources=new string[scanner.SourcesCount];
+				for(int i=0; i<sources.Length; i++) {
+					sources[i]=scanner.GetSourceProductName(i);
 				}
-				_log.Error("Inproc scan failed.", ex);
-				message.Completion.TrySetException(ex);
-				throw;
-			} finally {
-				_scanner.PageTransferred-=pageHandler;
-				_scanner.ScanError-=errorHandler;
-			}
+				return sources;
+			});
 		}
 
-		private void Try(Action action) {
-			try {
-				action();
-			} catch(Exception ex) {
-				_log.Info($"Inproc capability was not applied: {ex.Message}");
+		/// <summary>
+		/// Cancellation ends only the wait with OperationCanceledException; the posted request
+		/// keeps running.
+		/// </summary>
+		private static async Task<T> WaitWithCancellationAsync<T>(Task<T> task, CancellationToken cancellationToken) {
+			// Tokens that cannot be cancelled, such as default, skip the registration.
+			if(!cancellationToken.CanBeCanceled) {
+				return await task;
 			}
+			var cancellation=new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+			using var registration=cancellationToken.Register(()=>cancellation.TrySetResult(true));
+			if(await Task.WhenAny(task, cancellation.Task)!=task) {
+				throw new OperationCanceledException(cancellationToken);
+			}
+			// The task has already finished here, and awaiting it rethrows its exception
+			// unwrapped.
+			return await task;
+		}
+
+		public async ValueTask DisposeAsync() {
+			await _container.DisposeAsync();
 		}
 	}
 }
