@@ -198,7 +198,7 @@ public sealed class AuxHostPoolEntry(string architecture, TwainAuxClient client)
         try {
             await this.Client.Host.SetCapabilityAsync(new() {
                 Name = name,
-                Operation = CapabilityOperation.Set,
+                Operation = CapabilityOperation.SetCapability,
                 Value = new() { Kind = CapabilityValueKind.Integer, IntValue = (long)Math.Round(dpi) }
             }, cancellationToken);
         } catch { }
@@ -211,8 +211,8 @@ public sealed class AuxHostPoolEntry(string architecture, TwainAuxClient client)
         try {
             await this.Client.Host.SetCapabilityAsync(new() {
                 Name = "IPixelType",
-                Operation = CapabilityOperation.Set,
-                Value = new() { Kind = CapabilityValueKind.Enumeration, StringValue = pixelType }
+                Operation = CapabilityOperation.SetCapability,
+                Value = new() { Kind = CapabilityValueKind.Enum, StringValue = pixelType }
             }, cancellationToken);
         } catch { }
     }

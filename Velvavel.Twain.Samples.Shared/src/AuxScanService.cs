@@ -88,7 +88,7 @@ public sealed class AuxScanService : IAsyncDisposable {
             await this.EnsureDsmAsync(cancellationToken);
             return await this.Client.Host.GetCapabilityAsync(new() {
                 Name = name,
-                Operation = CapabilityOperation.GetCurrent
+                Operation = CapabilityOperation.GetCapabilityCurrent
             }, cancellationToken);
         } finally {
             this._gate.Release();
@@ -106,7 +106,7 @@ public sealed class AuxScanService : IAsyncDisposable {
                 try {
                     var value = await this.Client.Host.GetCapabilityAsync(new() {
                         Name = name,
-                        Operation = CapabilityOperation.GetCurrent
+                        Operation = CapabilityOperation.GetCapabilityCurrent
                     }, cancellationToken);
                     builder.AppendLine($"{name}: {Format(value)}");
                 } catch (Exception ex) when (ex is not OperationCanceledException) {
@@ -204,7 +204,7 @@ public sealed class AuxScanService : IAsyncDisposable {
             IntValue = (long)Math.Round(options.Dpi)
         }, cancellationToken);
         await this.SetCapabilityAsync("IPixelType", new CapabilityValue {
-            Kind = CapabilityValueKind.Enumeration,
+            Kind = CapabilityValueKind.Enum,
             StringValue = options.PixelType
         }, cancellationToken);
     }
@@ -212,7 +212,7 @@ public sealed class AuxScanService : IAsyncDisposable {
     private Task SetCapabilityAsync(string name, CapabilityValue value, CancellationToken cancellationToken) =>
         this.Client.Host.SetCapabilityAsync(new() {
             Name = name,
-            Operation = CapabilityOperation.Set,
+            Operation = CapabilityOperation.SetCapability,
             Value = value
         }, cancellationToken);
 
@@ -228,11 +228,11 @@ public sealed class AuxScanService : IAsyncDisposable {
     /// </summary>
     private static string Format(CapabilityValue value) => value.Kind switch {
         CapabilityValueKind.Range when value.Range is not null => $"range {value.Range.Minimum:0.##}..{value.Range.Maximum:0.##} step {value.Range.Step:0.##} current {value.Range.Current:0.##}",
-        CapabilityValueKind.Array when value.ArrayValues is not null => string.Join(", ", value.ArrayValues),
+        CapabilityValueKind.IntArray when value.ArrayValues is not null => string.Join(", ", value.ArrayValues),
         CapabilityValueKind.Float => value.FloatValue?.ToString("0.##") ?? string.Empty,
         CapabilityValueKind.Integer => value.IntValue?.ToString() ?? string.Empty,
-        CapabilityValueKind.Enumeration => value.StringValue ?? value.IntValue?.ToString() ?? string.Empty,
-        CapabilityValueKind.String => value.StringValue ?? string.Empty,
+        CapabilityValueKind.Enum => value.StringValue ?? value.IntValue?.ToString() ?? string.Empty,
+        CapabilityValueKind.Text => value.StringValue ?? string.Empty,
         CapabilityValueKind.Bool => value.BoolValue?.ToString() ?? string.Empty,
         _ => value.Kind.ToString()
     };

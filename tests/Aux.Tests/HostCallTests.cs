@@ -36,10 +36,10 @@ public class HostCallTests
         await client.OpenDsmAsync();
         await client.OpenDataSourceAsync();
         await Set(client, "XResolution", new CapabilityValue { Kind = CapabilityValueKind.Integer, IntValue = 300 });
-        Assert.Equal(300, (await Get(client, "XResolution", CapabilityOperation.GetCurrent)).FloatValue);
+        Assert.Equal(300, (await Get(client, "XResolution", CapabilityOperation.GetCapabilityCurrent)).FloatValue);
 
         await Set(client, "IPixelType", new CapabilityValue { Kind = CapabilityValueKind.Enum, IntValue = 1, StringValue = "Gray" });
-        var pixel = await Get(client, "IPixelType", CapabilityOperation.GetCurrent);
+        var pixel = await Get(client, "IPixelType", CapabilityOperation.GetCapabilityCurrent);
         Assert.Equal((CapabilityValueKind.Enum, "Gray"), (pixel.Kind, pixel.StringValue));
 
         await Set(client, "YResolution", new CapabilityValue { Kind = CapabilityValueKind.Range, Range = new RangeDto { Minimum = 100, Maximum = 600, Step = 1, Current = 250 } });
@@ -47,8 +47,8 @@ public class HostCallTests
         Assert.Equal((100d, 600d, 250d), (range.Minimum, range.Maximum, range.Current));
 
         await client.Host.ResetAllCapabilitiesAsync(EmptyRequest.Instance, default);
-        Assert.Equal("RGB", (await Get(client, "IPixelType", CapabilityOperation.GetCurrent)).StringValue);
-        await Assert.ThrowsAsync<TwainRemoteException>(() => Get(client, "NoSuchCapability", CapabilityOperation.GetCurrent));
+        Assert.Equal("RGB", (await Get(client, "IPixelType", CapabilityOperation.GetCapabilityCurrent)).StringValue);
+        await Assert.ThrowsAsync<TwainRemoteException>(() => Get(client, "NoSuchCapability", CapabilityOperation.GetCapabilityCurrent));
     }
 
     [Fact]
@@ -114,7 +114,7 @@ public class HostCallTests
     });
 
     private static Task Set(TwainAuxClient client, string name, CapabilityValue value) =>
-        client.Host.SetCapabilityAsync(new SetCapabilityRequest { Name = name, Operation = CapabilityOperation.Set, Value = value }, default);
+        client.Host.SetCapabilityAsync(new SetCapabilityRequest { Name = name, Operation = CapabilityOperation.SetCapability, Value = value }, default);
 
     private static Task<CapabilityValue> Get(TwainAuxClient client, string name, CapabilityOperation operation) =>
         client.Host.GetCapabilityAsync(new CapabilityRequest { Name = name, Operation = operation }, default);

@@ -95,12 +95,12 @@ namespace Velvavel.Twain.Aux.Client {
                 return Task.CompletedTask;
             }
 
-            if(this._mode==TransferMode.MemFile) {
-                // For MemFile, OnSetupMemXferAsync creates the pipe and reading starts only here.
+            if(this._mode==TransferMode.MemoryTiff) {
+                // For MemoryTiff, OnSetupMemXferAsync creates the pipe and reading starts only here.
                 // OnMemTiffCompletedAsync reports the result.
                 if(this._nativeServer==null) {
                     this.SetResult(new TransferResult {
-                        Mode=TransferMode.MemFile,
+                        Mode=TransferMode.MemoryTiff,
                         Format=NativeImageFormat.Tiff,
                         Error="MemXfer TIFF pipe was not created during SetupMemXfer."
                     });
@@ -112,7 +112,7 @@ namespace Velvavel.Twain.Aux.Client {
             }
 
             // The multi-page read starts in OnMemMultipageTiffReadyAsync, not once per page.
-            if(this._mode==TransferMode.MemMultipageTiff) {
+            if(this._mode==TransferMode.MemoryMultipageTiff) {
                 return Task.CompletedTask;
             }
 
@@ -197,7 +197,7 @@ namespace Velvavel.Twain.Aux.Client {
         }
 
         public Task OnSetupMemXferAsync(SetupMemXferEventArgs args) {
-            if(this._mode==TransferMode.MemMultipageTiff) {
+            if(this._mode==TransferMode.MemoryMultipageTiff) {
                 // Multi-page TIFF uses one pipe for the whole acquisition. Only the first
                 // SetupMemXfer creates it, and later pages get the same sink.
                 if(this._nativeServer==null) {
@@ -212,7 +212,7 @@ namespace Velvavel.Twain.Aux.Client {
                         // and the error reported.
                         args.Cancel=true;
                         this.SetResult(new TransferResult {
-                            Mode=TransferMode.MemMultipageTiff,
+                            Mode=TransferMode.MemoryMultipageTiff,
                             Format=NativeImageFormat.Tiff,
                             Error="MemXfer multi-page TIFF pipe setup failed: "+ex.Message
                         });
@@ -224,7 +224,7 @@ namespace Velvavel.Twain.Aux.Client {
                 return Task.CompletedTask;
             }
 
-            if(this._mode==TransferMode.MemFile) {
+            if(this._mode==TransferMode.MemoryTiff) {
                 try {
                     // One TIFF pipe is created per image, named with the image index like the
                     // native pipe.
@@ -237,7 +237,7 @@ namespace Velvavel.Twain.Aux.Client {
                 catch(Exception ex) {
                     args.Cancel=true;
                     this.SetResult(new TransferResult {
-                        Mode=TransferMode.MemFile,
+                        Mode=TransferMode.MemoryTiff,
                         Format=NativeImageFormat.Tiff,
                         Error="MemXfer TIFF pipe setup failed: "+ex.Message
                     });
@@ -274,13 +274,13 @@ namespace Velvavel.Twain.Aux.Client {
         }
 
         public Task OnMemMultipageTiffReadyAsync(MemTiffReadyDto dto) {
-            if(this._mode!=TransferMode.MemMultipageTiff) {
+            if(this._mode!=TransferMode.MemoryMultipageTiff) {
                 return Task.CompletedTask;
             }
 
             if(this._nativeServer==null) {
                 this.SetResult(new TransferResult {
-                    Mode=TransferMode.MemMultipageTiff,
+                    Mode=TransferMode.MemoryMultipageTiff,
                     Format=NativeImageFormat.Tiff,
                     Error="MemXfer multi-page TIFF pipe was not created."
                 });
@@ -292,7 +292,7 @@ namespace Velvavel.Twain.Aux.Client {
         }
 
         public async Task OnMemTiffCompletedAsync(MemTiffCompletedDto dto) {
-            if(this._mode!=TransferMode.MemFile&&this._mode!=TransferMode.MemMultipageTiff) {
+            if(this._mode!=TransferMode.MemoryTiff&&this._mode!=TransferMode.MemoryMultipageTiff) {
                 return;
             }
 
@@ -339,7 +339,7 @@ namespace Velvavel.Twain.Aux.Client {
                 });
             }
             finally {
-                // The pipe is closed after each completed TIFF, so for MemFile the next image's
+                // The pipe is closed after each completed TIFF, so for MemoryTiff the next image's
                 // SetupMemXfer creates a new one.
                 this._nativeRead=null;
                 await this.DisposeNativeServerAsync().ConfigureAwait(false);
@@ -351,7 +351,7 @@ namespace Velvavel.Twain.Aux.Client {
         /// reported only if nothing was reported since BeginAcquire, and the pipe is always closed.
         /// </summary>
         public async Task OnAcquireCompletedAsync(AcquireCompletedDto dto) {
-            if((this._mode==TransferMode.MemFile||this._mode==TransferMode.MemMultipageTiff)&&this._nativeServer!=null) {
+            if((this._mode==TransferMode.MemoryTiff||this._mode==TransferMode.MemoryMultipageTiff)&&this._nativeServer!=null) {
                 if(this.LastTransfer==null) {
                     this.SetResult(new TransferResult {
                         Mode=this._mode,

@@ -12,47 +12,35 @@ namespace Velvavel.Twain.Aux.Contracts {
 
     public enum TransferMode {
         Native,
-        NativePipe=Native,
         Memory,
-        MemXfer=Memory,
         MemoryFile,
         MemoryTiff,
-        MemFile=MemoryTiff,
         MemoryMultipageTiff,
-        MemMultipageTiff=MemoryMultipageTiff,
-        MemXferTiffMultipage=MemoryMultipageTiff,
         File
     }
 
     public enum NativeImageFormat { Bmp, Tiff, TiffPackBits }
 
     public enum CapabilityValueKind {
-        Empty,
-        None=Empty,
+        None,
         Bool,
-        Int,
-        Integer=Int,
+        Integer,
         Float,
         Text,
-        String=Text,
         Enum,
-        Enumeration=Enum,
         Range,
         IntArray,
-        Array=IntArray,
         Rectangle
     }
 
     public enum CapabilityOperation {
         GetCapability,
         GetCapabilityCurrent,
-        GetCurrent=GetCapabilityCurrent,
         GetCapabilityDefault,
         IsCapabilitySupported,
         ResetCapability,
         ResetAllCapabilities,
         SetCapability,
-        Set=SetCapability,
         SetConstraintCapability
     }
 

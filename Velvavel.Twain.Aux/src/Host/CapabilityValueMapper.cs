@@ -131,7 +131,7 @@ namespace Velvavel.Twain.Aux.Host {
             if(value is byte || value is sbyte || value is short || value is ushort ||
                 value is int || value is uint || value is long || value is ulong) {
                 return new CapabilityValue {
-                    Kind=CapabilityValueKind.Int,
+                    Kind=CapabilityValueKind.Integer,
                     IntValue=Convert.ToInt64(value, CultureInfo.InvariantCulture)
                 };
             }

@@ -170,10 +170,10 @@ namespace Velvavel.Twain.Aux.Host {
                     };
                 case CapabilityOperation.ResetCapability:
                     _twain.ResetCap(cap);
-                    return new CapabilityValue { Kind = CapabilityValueKind.Empty };
+                    return new CapabilityValue { Kind = CapabilityValueKind.None };
                 case CapabilityOperation.ResetAllCapabilities:
                     _twain.ResetAllCap();
-                    return new CapabilityValue { Kind = CapabilityValueKind.Empty };
+                    return new CapabilityValue { Kind = CapabilityValueKind.None };
                 default:
                     throw new NotSupportedException($"Operation {request.Operation} is not a get operation.");
             }
@@ -232,10 +232,10 @@ namespace Velvavel.Twain.Aux.Host {
             _currentMode = request.Mode;
             // Only the TIFF modes resolve a compression, and Resolve also yields the name that is
             // reported. Every other mode reports None.
-            _tiffCompression = (request.Mode == TransferMode.MemoryTiff || request.Mode == TransferMode.MemXferTiffMultipage)
+            _tiffCompression = (request.Mode == TransferMode.MemoryTiff || request.Mode == TransferMode.MemoryMultipageTiff)
                 ? _compressionService.Resolve(request.Transfer?.TiffCompression, out _tiffCompressionName)
                 : TiffCompression.None;
-            if (request.Mode != TransferMode.MemoryTiff && request.Mode != TransferMode.MemXferTiffMultipage) {
+            if (request.Mode != TransferMode.MemoryTiff && request.Mode != TransferMode.MemoryMultipageTiff) {
                 _tiffCompressionName = TiffCompression.None.ToString();
             }
             _maxTiffBytes = request.Transfer?.MaxTiffBytes ?? _options.MaxNativeImageBytes;
@@ -260,7 +260,6 @@ namespace Velvavel.Twain.Aux.Host {
             _filePolicy = new FileTransferPolicy(request.Transfer?.TransferDirectory, _options.TransferDirectory, request.Transfer?.ClientUserSid);
 
             // For Native, XferMech is not set, so the source keeps its current mechanism.
-            // NativePipe also maps to the native mechanism.
             if(request.Mode != TransferMode.Native) {
                 _twain.SetCap(TwCap.IXferMech, ToTwSx(request.Mode));
             }
@@ -469,10 +468,10 @@ namespace Velvavel.Twain.Aux.Host {
 
         private static TwSX ToTwSx(TransferMode mode) {
             switch(mode) {
-                case TransferMode.NativePipe: return TwSX.Native;
-                case TransferMode.MemXfer:
+                case TransferMode.Native: return TwSX.Native;
+                case TransferMode.Memory:
                 case TransferMode.MemoryTiff:
-                case TransferMode.MemXferTiffMultipage:
+                case TransferMode.MemoryMultipageTiff:
                     return TwSX.Memory;
                 case TransferMode.MemoryFile: return TwSX.MemFile;
                 case TransferMode.File: return TwSX.File;
@@ -504,7 +503,7 @@ namespace Velvavel.Twain.Aux.Host {
             // In multi-page mode, errors are kept in _multipageError instead of being reported as
             // completion here. FinalizeMultipageTiff reports them once, when the whole acquire
             // ends.
-            if(_currentMode == TransferMode.MemXferTiffMultipage) {
+            if(_currentMode == TransferMode.MemoryMultipageTiff) {
                 if(reply.Cancel || _abort || _cancelRequested) {
                     _multipageError = "MemXfer multi-page TIFF was cancelled.";
                     e.Cancel = true;
@@ -611,7 +610,7 @@ namespace Velvavel.Twain.Aux.Host {
             // to cancel.
             var reply = InvokeCallback(_callbacks.OnSetupMemXferAsync(dto), new SetupMemXferReply { Cancel = _cancelRequested }) ?? new SetupMemXferReply { Cancel = _cancelRequested };
 
-            if(_currentMode == TransferMode.MemXferTiffMultipage) {
+            if(_currentMode == TransferMode.MemoryMultipageTiff) {
                 if(reply.Cancel || _abort || _cancelRequested) {
                     e.Cancel = true;
                     CleanupMultipageTiff();
@@ -688,7 +687,7 @@ namespace Velvavel.Twain.Aux.Host {
                 Compression = (int)chunk.Compression,
                 Data = chunk.ImageData
             };
-            if(_currentMode == TransferMode.MemXferTiffMultipage) {
+            if(_currentMode == TransferMode.MemoryMultipageTiff) {
                 if(_multipageTiff == null || _multipagePageChunks == null || _abort || _cancelRequested) {
                     e.Cancel = true;
                     return;
@@ -770,7 +769,7 @@ namespace Velvavel.Twain.Aux.Host {
         }
 
         private void OnAcquireCompleted(object? sender, EventArgs e) {
-            if (_currentMode == TransferMode.MemXferTiffMultipage) {
+            if (_currentMode == TransferMode.MemoryMultipageTiff) {
                 FinalizeMultipageTiff();
             }
             // A leftover accumulator means an image was set up but never reached XferDone. That
