@@ -18,7 +18,7 @@ public class Program
         builder.Services.AddSingleton(new TwainAuxClientOptions
         {
             HostPath = TwainHostLocator.FindHostsDirectory(),
-            HostExecutableName = "Velvavel.Twain.Aux.Host.exe",
+            HostExecutableName = TwainHostLocator.HostExecutableName,
             LaunchMode = HostLaunchMode.CurrentUser,
             NativeFormat = Velvavel.Twain.Aux.Contracts.NativeImageFormat.Bmp
         });

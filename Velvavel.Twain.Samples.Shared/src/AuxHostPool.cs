@@ -40,7 +40,7 @@ public sealed class AuxHostPool : IAsyncDisposable {
                     // files from different hosts are kept apart.
                     var client = await TwainAuxClient.ConnectAsync(new() {
                         HostPath = TwainHostLocator.GetHostPath(architecture),
-                        HostExecutableName = "Velvavel.Twain.Aux.Host.exe",
+                        HostExecutableName = TwainHostLocator.HostExecutableName,
                         LaunchMode = HostLaunchMode.CurrentUser,
                         NativeFormat = NativeImageFormat.TiffPackBits,
                         TransferDirectory = Path.Combine(Path.GetTempPath(), "Velvavel.Twain.Samples", "Aux", architecture)

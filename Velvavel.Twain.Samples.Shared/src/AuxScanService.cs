@@ -27,7 +27,7 @@ public sealed class AuxScanService : IAsyncDisposable {
         this._log = log;
         this._options = options ?? new TwainAuxClientOptions {
             HostPath = TwainHostLocator.FindHostsDirectory(),
-            HostExecutableName = "Velvavel.Twain.Aux.Host.exe",
+            HostExecutableName = TwainHostLocator.HostExecutableName,
             LaunchMode = HostLaunchMode.CurrentUser,
             NativeFormat = NativeImageFormat.TiffPackBits
         };
