@@ -46,14 +46,13 @@ public sealed class TwainAuxClientSession : System.IAsyncDisposable
         using (System.Threading.CancellationTokenSource timeout = System.Threading.CancellationTokenSource.CreateLinkedTokenSource(cancellationToken))
         {
             timeout.CancelAfter(_options.ConnectTimeout);
-            HostInfo info = await _host.HelloAsync(new HelloRequest
+            Info = await _host.HelloAsync(new HelloRequest
             {
                 ProtocolVersion = _options.ProtocolVersion,
                 ClientVersion = typeof(TwainAuxClient).Assembly.GetName().Version?.ToString(),
                 ClientUserSid = GetCurrentUserSid(),
                 TransferDirectory = _options.TransferDirectory
             }, timeout.Token).ConfigureAwait(false);
-            Info = info;
         }
 
         // Only a directory created here, because none was configured, is deleted on dispose.

@@ -55,16 +55,16 @@ namespace Velvavel.Twain.Aux.Host {
                 return new CapabilityValue { Kind=CapabilityValueKind.None };
             }
 
-            if(value is bool) {
+            if(value is bool boolValue) {
                 return new CapabilityValue {
                     Kind=CapabilityValueKind.Bool,
-                    BoolValue=(bool)value
+                    BoolValue=boolValue
                 };
             }
-            if(value is string) {
+            if(value is string stringValue) {
                 return new CapabilityValue {
                     Kind=CapabilityValueKind.Text,
-                    StringValue=(string)value
+                    StringValue=stringValue
                 };
             }
             if(value is Enum) {
@@ -74,8 +74,7 @@ namespace Velvavel.Twain.Aux.Host {
                     StringValue=value.ToString()
                 };
             }
-            if(value is Twain32.Range) {
-                var range=(Twain32.Range)value;
+            if(value is Twain32.Range range) {
                 return new CapabilityValue {
                     Kind=CapabilityValueKind.Range,
                     Range=new RangeDto {
@@ -89,8 +88,7 @@ namespace Velvavel.Twain.Aux.Host {
             }
             // Only the items are sent. Non-integral items are rounded to even by Convert.ToInt64,
             // so 2.5 becomes 2 and 3.5 becomes 4.
-            if(value is Twain32.Enumeration) {
-                var enumeration=(Twain32.Enumeration)value;
+            if(value is Twain32.Enumeration enumeration) {
                 long[] values=new long[enumeration.Count];
                 for(int i=0; i<enumeration.Count; i++) {
                     values[i]=ToLong(enumeration[i]);
@@ -100,8 +98,7 @@ namespace Velvavel.Twain.Aux.Host {
                     ArrayValues=values
                 };
             }
-            if(value is System.Drawing.RectangleF) {
-                var rectangle=(System.Drawing.RectangleF)value;
+            if(value is System.Drawing.RectangleF rectangle) {
                 return new CapabilityValue {
                     Kind=CapabilityValueKind.Rectangle,
                     Rectangle=new RectDto {
@@ -113,9 +110,7 @@ namespace Velvavel.Twain.Aux.Host {
                 };
             }
 
-            Type valueType=value.GetType();
-            if(valueType.IsArray) {
-                Array array=(Array)value;
+            if(value is Array array) {
                 return new CapabilityValue {
                     Kind=CapabilityValueKind.IntArray,
                     ArrayValues=ToLongArray(array)
@@ -251,8 +246,7 @@ namespace Velvavel.Twain.Aux.Host {
             if(value==null) {
                 return 0;
             }
-            Enum enumValue=value as Enum;
-            if(enumValue!=null) {
+            if(value is Enum enumValue) {
                 return Convert.ToInt64(enumValue, CultureInfo.InvariantCulture);
             }
             return Convert.ToInt64(value, CultureInfo.InvariantCulture);
@@ -262,8 +256,7 @@ namespace Velvavel.Twain.Aux.Host {
             if(value==null) {
                 return 0;
             }
-            Enum enumValue=value as Enum;
-            if(enumValue!=null) {
+            if(value is Enum enumValue) {
                 return Convert.ToDouble(enumValue, CultureInfo.InvariantCulture);
             }
             return Convert.ToDouble(value, CultureInfo.InvariantCulture);

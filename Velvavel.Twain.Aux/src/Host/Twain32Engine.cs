@@ -593,8 +593,7 @@ namespace Velvavel.Twain.Aux.Host {
                 ByteCount = _transfer.BytesWritten
             };
             var reply = InvokeCallback(_callbacks.OnEndXferAsync(dto), new EventReply()) ?? new EventReply();
-            var cancel = reply.Cancel || _abort || _cancelRequested;
-            e.Cancel = cancel;
+            e.Cancel = reply.Cancel || _abort || _cancelRequested;
         }
 
         private void OnSetupMemXfer(object? sender, Twain32.SetupMemXferEventArgs e) {
@@ -727,8 +726,7 @@ namespace Velvavel.Twain.Aux.Host {
             }
             // Plain MemXfer sends every chunk to the client, which can stop the transfer.
             var reply = InvokeCallback(_callbacks.OnMemXferAsync(dto), new EventReply { Cancel = _cancelRequested }) ?? new EventReply { Cancel = _cancelRequested };
-            var cancel = reply.Cancel || _abort || _cancelRequested;
-            e.Cancel = cancel;
+            e.Cancel = reply.Cancel || _abort || _cancelRequested;
         }
 
         private void OnSetupFileXfer(object? sender, Twain32.SetupFileXferEventArgs e) {
@@ -736,8 +734,7 @@ namespace Velvavel.Twain.Aux.Host {
                 ImageIndex = _imageIndex
             });
             var reply = InvokeCallback(task, new SetupFileXferReply { Cancel = _cancelRequested }) ?? new SetupFileXferReply { Cancel = _cancelRequested };
-            var cancel = reply.Cancel || _abort || _cancelRequested;
-            e.Cancel = cancel;
+            e.Cancel = reply.Cancel || _abort || _cancelRequested;
             // The client's file name is used only when it is not blank. In either case the policy
             // then decides the final path.
             if(!e.Cancel && !string.IsNullOrWhiteSpace(reply.FileName)) {
@@ -764,8 +761,7 @@ namespace Velvavel.Twain.Aux.Host {
                 Size = _transfer.LastFile.Size
             };
             var reply = InvokeCallback(_callbacks.OnFileXferAsync(dto), new EventReply()) ?? new EventReply();
-            var cancel = reply.Cancel || _abort || _cancelRequested;
-            e.Cancel = cancel;
+            e.Cancel = reply.Cancel || _abort || _cancelRequested;
         }
 
         private void OnAcquireCompleted(object? sender, EventArgs e) {

@@ -63,8 +63,7 @@ namespace Velvavel.Twain.Aux.Host {
             try {
                 // Setup is inside the try, so a failing configure or plugin load still disposes
                 // the started dispatcher and the container.
-                TransferSession transfer;
-                transfer=new TransferSession() { Format=options.NativeFormat };
+                var transfer=new TransferSession() { Format=options.NativeFormat };
                 container.RegisterInstance(options);
                 container.RegisterInstance(dispatcher);
                 container.RegisterInstance(transfer);
