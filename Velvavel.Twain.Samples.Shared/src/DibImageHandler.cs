@@ -22,17 +22,17 @@ namespace Velvavel.Twain.Samples.Shared {
 			}
 			// The byte count read from the pointer covers the header, image size, padding and 4
 			// bytes per colour table entry.
-			int pixelsOffset=header.BiSize+header.BiSizeImage+padding+(header.ClrUsedSnapshot<<2);
+			int dibSize=header.BiSize+header.BiSizeImage+padding+(header.PaletteEntryCount<<2);
 
 			using(var writer = new BinaryWriter(output, System.Text.Encoding.UTF8, leaveOpen: true)) {
 				// The 14-byte file header holds the "BM" signature, the total size, a reserved
 				// zero, then the offset of the pixels past the header and colour table.
 				writer.Write((ushort)0x4D42);
-				writer.Write(14+pixelsOffset);
+				writer.Write(14+dibSize);
 				writer.Write(0);
-				writer.Write(14+header.BiSize+(header.ClrUsedSnapshot<<2));
+				writer.Write(14+header.BiSize+(header.PaletteEntryCount<<2));
 
-				byte[] pixels = new byte[pixelsOffset];
+				byte[] pixels = new byte[dibSize];
 				Marshal.Copy(ptr, pixels, 0, pixels.Length);
 				writer.Write(pixels);
 			}
@@ -60,7 +60,7 @@ namespace Velvavel.Twain.Samples.Shared {
 			/// Palette entry count is BiClrUsed when it is set or when above 8 bpp, otherwise
 			/// 2^BiBitCount (8 bpp gives 256).
 			/// </summary>
-			public int ClrUsedSnapshot {
+			public int PaletteEntryCount {
 				get {
 					if(BiClrUsed!=0||BiBitCount>8) {
 						return BiClrUsed;

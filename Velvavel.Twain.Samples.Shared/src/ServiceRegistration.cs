@@ -3,10 +3,10 @@ using Velvavel.IoC;
 namespace Velvavel.Twain.Samples.Shared {
 	public static class ServiceRegistration {
 		public static ServiceContainer CreateContainer(IAppLog log, IAppSettings settings) {
-			var configration = new ServiceContainerConfiguration() {
+			var configuration = new ServiceContainerConfiguration() {
 				ListenerType = typeof(IListener),
 			};
-			var container = new ServiceContainer(configration);
+			var container = new ServiceContainer(configuration);
 
 			container.RegisterInstance(settings);
 			container.RegisterInstance(log);

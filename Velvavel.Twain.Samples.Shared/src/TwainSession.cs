@@ -184,10 +184,10 @@ public sealed class ScanService : IScanService {
             }
         }
         void OnSetupFileXfer(object? _, Twain32.SetupFileXferEventArgs args) {
-            var p = Path.Combine(Path.GetTempPath(), "Velvavel.Twain.Samples", "Di",
+            var path = Path.Combine(Path.GetTempPath(), "Velvavel.Twain.Samples", "Di",
                 $"scan_{DateTime.Now:yyyyMMddHHmmssfff}.tif");
-            Directory.CreateDirectory(Path.GetDirectoryName(p)!);
-            args.FileName = p;
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            args.FileName = path;
         }
         void OnAcquireError(object? _, Twain32.AcquireErrorEventArgs args) => acquireError = args.Exception;
 
