@@ -23,37 +23,37 @@ namespace Velvavel.Twain.DS.DirectX.UI {
         private void XtraFrmVer_Load(object sender, EventArgs e) {
             MyWin32.MyOutputDebugString($"...XtraFrmVer::XtraFrmVer_Load");
             try {
-                Assembly ass = Assembly.GetExecutingAssembly();
+                Assembly assembly = Assembly.GetExecutingAssembly();
                 // Each lookup checks IsDefined first because GetCustomAttribute returns null for a
                 // missing attribute, and reading from the cast result would then throw.
-                if(ass.IsDefined(typeof(AssemblyTitleAttribute), false)) {
-                    Attribute attr = Attribute.GetCustomAttribute(ass, typeof(AssemblyTitleAttribute), false);
+                if(assembly.IsDefined(typeof(AssemblyTitleAttribute), false)) {
+                    Attribute attr = Attribute.GetCustomAttribute(assembly, typeof(AssemblyTitleAttribute), false);
                     string title = ((AssemblyTitleAttribute)attr).Title;
                     if(!string.IsNullOrEmpty(title)) {
                         MyWin32.MyOutputDebugString($"......Title: [{title}]");
                     }
                 }
-                if(ass.IsDefined(typeof(AssemblyCompanyAttribute), false)) {
-                    Attribute attr = Attribute.GetCustomAttribute(ass, typeof(AssemblyCompanyAttribute));
+                if(assembly.IsDefined(typeof(AssemblyCompanyAttribute), false)) {
+                    Attribute attr = Attribute.GetCustomAttribute(assembly, typeof(AssemblyCompanyAttribute));
                     string company = ((AssemblyCompanyAttribute)attr).Company;
                     if(!string.IsNullOrEmpty(company)) {
                         MyWin32.MyOutputDebugString($"......Company: [{company}]");
                     }
                 }
-                if(ass.IsDefined(typeof(AssemblyProductAttribute), false)) {
-                    Attribute attr = Attribute.GetCustomAttribute(ass, typeof(AssemblyProductAttribute));
+                if(assembly.IsDefined(typeof(AssemblyProductAttribute), false)) {
+                    Attribute attr = Attribute.GetCustomAttribute(assembly, typeof(AssemblyProductAttribute));
                     string product = ((AssemblyProductAttribute)attr).Product;
                     if(!string.IsNullOrEmpty(product)) {
                         MyWin32.MyOutputDebugString($"......ProductName: [{product}]");
                     }
                 }
 
-                if(ass.IsDefined(typeof(AssemblyCopyrightAttribute), false)) {
-                    Attribute attr = Attribute.GetCustomAttribute(ass, typeof(AssemblyCopyrightAttribute));
-                    string Copyright = ((AssemblyCopyrightAttribute)attr).Copyright;
-                    if(!string.IsNullOrEmpty(Copyright)) {
-                        this.lbCopyright.Text = Copyright;
-                        MyWin32.MyOutputDebugString($"......Copyright: [{Copyright}]");
+                if(assembly.IsDefined(typeof(AssemblyCopyrightAttribute), false)) {
+                    Attribute attr = Attribute.GetCustomAttribute(assembly, typeof(AssemblyCopyrightAttribute));
+                    string copyright = ((AssemblyCopyrightAttribute)attr).Copyright;
+                    if(!string.IsNullOrEmpty(copyright)) {
+                        this.lbCopyright.Text = copyright;
+                        MyWin32.MyOutputDebugString($"......Copyright: [{copyright}]");
                     }
                 }
 
@@ -61,44 +61,40 @@ namespace Velvavel.Twain.DS.DirectX.UI {
                 // the designer placeholder.
                 this.lbVersion.Text = "Ver UnKnown";
 
-                if(ass.IsDefined(typeof(AssemblyFileVersionAttribute), false)) {
-                    Attribute attr = Attribute.GetCustomAttribute(ass, typeof(AssemblyFileVersionAttribute));
+                if(assembly.IsDefined(typeof(AssemblyFileVersionAttribute), false)) {
+                    Attribute attr = Attribute.GetCustomAttribute(assembly, typeof(AssemblyFileVersionAttribute));
                     string version = ((AssemblyFileVersionAttribute)attr).Version;
                     if(!string.IsNullOrEmpty(version)) {
                         MyWin32.MyOutputDebugString($"......FileVersion: [{version}]");
                         this.lbVersion.Text = $"Ver {version}";
                     }
                 }
-                if(ass.IsDefined(typeof(AssemblyDescriptionAttribute), false)) {
-                    Attribute attr = Attribute.GetCustomAttribute(ass, typeof(AssemblyDescriptionAttribute));
-                    AssemblyDescriptionAttribute aInfoVersion = (AssemblyDescriptionAttribute)attr;
-                    string InformationalVersion = aInfoVersion.Description;
-                    if(!string.IsNullOrEmpty(InformationalVersion)) {
-                        MyWin32.MyOutputDebugString($"......Description: {InformationalVersion} ");
+                if(assembly.IsDefined(typeof(AssemblyDescriptionAttribute), false)) {
+                    Attribute attr = Attribute.GetCustomAttribute(assembly, typeof(AssemblyDescriptionAttribute));
+                    string description = ((AssemblyDescriptionAttribute)attr).Description;
+                    if(!string.IsNullOrEmpty(description)) {
+                        MyWin32.MyOutputDebugString($"......Description: {description} ");
                     }
                 }
-                if(ass.IsDefined(typeof(AssemblyConfigurationAttribute), false)) {
-                    Attribute attr = Attribute.GetCustomAttribute(ass, typeof(AssemblyConfigurationAttribute));
-                    AssemblyConfigurationAttribute aInfoVersion = (AssemblyConfigurationAttribute)attr;
-                    string InformationalVersion = aInfoVersion.Configuration;
-                    if(!string.IsNullOrEmpty(InformationalVersion)) {
-                        MyWin32.MyOutputDebugString($"......Configuration: {InformationalVersion} ");
+                if(assembly.IsDefined(typeof(AssemblyConfigurationAttribute), false)) {
+                    Attribute attr = Attribute.GetCustomAttribute(assembly, typeof(AssemblyConfigurationAttribute));
+                    string configuration = ((AssemblyConfigurationAttribute)attr).Configuration;
+                    if(!string.IsNullOrEmpty(configuration)) {
+                        MyWin32.MyOutputDebugString($"......Configuration: {configuration} ");
                     }
                 }
-                if(ass.IsDefined(typeof(AssemblyTrademarkAttribute), false)) {
-                    Attribute attr = Attribute.GetCustomAttribute(ass, typeof(AssemblyTrademarkAttribute));
-                    AssemblyTrademarkAttribute aInfoVersion = (AssemblyTrademarkAttribute)attr;
-                    string InformationalVersion = aInfoVersion.Trademark;
-                    if(!string.IsNullOrEmpty(InformationalVersion)) {
-                        MyWin32.MyOutputDebugString($"......TradeMmakr: {InformationalVersion}");
+                if(assembly.IsDefined(typeof(AssemblyTrademarkAttribute), false)) {
+                    Attribute attr = Attribute.GetCustomAttribute(assembly, typeof(AssemblyTrademarkAttribute));
+                    string trademark = ((AssemblyTrademarkAttribute)attr).Trademark;
+                    if(!string.IsNullOrEmpty(trademark)) {
+                        MyWin32.MyOutputDebugString($"......TradeMmakr: {trademark}");
                     }
                 }
-                if(ass.IsDefined(typeof(AssemblyCultureAttribute), false)) {
-                    Attribute attr = Attribute.GetCustomAttribute(ass, typeof(AssemblyCultureAttribute));
-                    AssemblyCultureAttribute aInfoVersion = (AssemblyCultureAttribute)attr;
-                    string InformationalVersion = aInfoVersion.Culture;
-                    if(!string.IsNullOrEmpty(InformationalVersion)) {
-                        MyWin32.MyOutputDebugString($"......Culture: {InformationalVersion}");
+                if(assembly.IsDefined(typeof(AssemblyCultureAttribute), false)) {
+                    Attribute attr = Attribute.GetCustomAttribute(assembly, typeof(AssemblyCultureAttribute));
+                    string culture = ((AssemblyCultureAttribute)attr).Culture;
+                    if(!string.IsNullOrEmpty(culture)) {
+                        MyWin32.MyOutputDebugString($"......Culture: {culture}");
                     }
                 }
             } catch (Exception ex) {

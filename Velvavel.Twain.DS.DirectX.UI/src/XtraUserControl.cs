@@ -60,22 +60,22 @@ namespace Velvavel.Twain.DS.DirectX.UI {
 
 				if(_AvaCamRezs.Count > 0) {
 					this.cmbEdRez.Properties.TextEditStyle = TextEditStyles.DisableTextEditor;
-					DevExpress.XtraEditors.Controls.ComboBoxItemCollection p = this.cmbEdRez.Properties.Items;
-					p.BeginUpdate();
+					DevExpress.XtraEditors.Controls.ComboBoxItemCollection resolutions = this.cmbEdRez.Properties.Items;
+					resolutions.BeginUpdate();
 					try {
 						foreach(var item in _AvaCamRezs.Select((value, index) => (value, index))) {
 							// Entries are "WidthXHeight", e.g. "1280X720";
 							// cmbEdRez_SelectedIndexChanged splits on 'X', so both must use the
 							// same format.
-							p.Add($"{item.Item1.Width}X{item.Item1.Height}");
+							resolutions.Add($"{item.Item1.Width}X{item.Item1.Height}");
 							if(item.Item1 == _CamRez) {
 								selectedIndex = item.Item2;
 							}
 						}
 						// Added after the loop, so it is never preselected.
-						p.Add($"2592X1944");
+						resolutions.Add($"2592X1944");
 					} finally {
-						p.EndUpdate();
+						resolutions.EndUpdate();
 					}
 					// Stays -1, showing no selection, when _CamRez matches none of the listed
 					// sizes.
@@ -83,17 +83,17 @@ namespace Velvavel.Twain.DS.DirectX.UI {
 				}
 
 				this.cmbEdlimit.Properties.TextEditStyle = TextEditStyles.DisableTextEditor;
-				var z = this.cmbEdlimit.Properties.Items;
-				z.BeginUpdate();
-				z.Add("10%");
-				z.Add("20%");
-				z.Add("30%");
-				z.Add("40%");
-				z.Add("50%");
-				z.Add("60%");
-				z.Add("70%");
-				z.Add("80%");
-				z.EndUpdate();
+				var limits = this.cmbEdlimit.Properties.Items;
+				limits.BeginUpdate();
+				limits.Add("10%");
+				limits.Add("20%");
+				limits.Add("30%");
+				limits.Add("40%");
+				limits.Add("50%");
+				limits.Add("60%");
+				limits.Add("70%");
+				limits.Add("80%");
+				limits.EndUpdate();
 			} catch (Exception ex) {
 				MyWin32.MyOutputDebugString($"{ex}");
 			}
@@ -127,13 +127,12 @@ namespace Velvavel.Twain.DS.DirectX.UI {
 				if(comboBoxEdit != null) {
 					// Text without two integer parts throws and is logged, leaving _CamRez
 					// unchanged; non-positive sizes are ignored too.
-					var p = comboBoxEdit.SelectedItem.ToString().Split('X');
-					if(p != null && p.Length > 0) {
-						var width = int.Parse(p[0]);
-						var height = int.Parse(p[1]);
+					var parts = comboBoxEdit.SelectedItem.ToString().Split('X');
+					if(parts != null && parts.Length > 0) {
+						var width = int.Parse(parts[0]);
+						var height = int.Parse(parts[1]);
 						if(width > 0 && height > 0) {
-							System.Drawing.Size sz = new System.Drawing.Size(width, height);
-							this._CamRez = sz;
+							this._CamRez = new System.Drawing.Size(width, height);
 						}
 					}
 				}
